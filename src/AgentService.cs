@@ -499,17 +499,17 @@ namespace dradaria.agent
                     if (String.Compare(deployType, "Local_Windows", true) == 0)
                     {
                         ApplianceConfig.Instance.DeployType =
-                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Local;
+                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Local_Windows;
                     }
                     else if (String.Compare(deployType, "Network_Windows", true) == 0)
                     {
                         ApplianceConfig.Instance.DeployType =
-                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Network;
+                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Network_Windows;
                     }
                     else if (String.Compare(deployType, "Workgroup_windows", true) == 0)
                     {
                         ApplianceConfig.Instance.DeployType =
-                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Workgroup;
+                            dradaria.agent.framework.ApplianceConfig.AgentDeployType.Workgroup_Windows;
                     }
                     else if (String.Compare(deployType, "Agent", true) == 0)
                     {

@@ -3,7 +3,6 @@ using System.Runtime.Remoting;
 using dradaria.agent.framework;
 using System.Threading;
 using dradaria.agent.factory;
-using dradaria.agent.eventlogger;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.Selfhealing;
 using dradaria.agent.framework.rpc;

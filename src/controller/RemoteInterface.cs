@@ -29,7 +29,7 @@ namespace dradaria.agent.controller
 
 		public string GetServerStatus()
 		{			
-			StatusMachine.StatusCode SMStatus = StatusMachine.Instance.Status;
+			AgentStatus SMStatus = StatusMachine.Instance.Status;
 			string strStatus = SMStatus.ToString();	
 			return strStatus;
 		}

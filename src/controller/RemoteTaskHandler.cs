@@ -6,7 +6,6 @@ using dradaria.agent.factory;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.util.wmi;
 using log4net;
 using System.Collections.Generic;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework;
 using dradaria.agent.framework.taskservice;
-using dradaria.agent.taskmanager;
 using dradaria.agent.framework.util;
 
 namespace dradaria.agent.factory

@@ -3,7 +3,6 @@ namespace dradaria.agent.test
 	using System;
 	using log4net;
 	using dradaria.agent.util;
-	using dradaria.agent.util.wmi;
 	using framework;
 	using framework.util;
 

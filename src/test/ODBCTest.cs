@@ -2,7 +2,6 @@ using System.Collections;
 using dradaria.agent.framework;
 using dradaria.agent.factory;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.Diagnostics;
 using dradaria.agent.framework.Configuration;
 using log4net;
 using System.Text.RegularExpressions;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using dradaria.agent.framework.util;
-using dradaria.agent.modules.WmiModule;
 using dradaria.agent.framework;
 using System.IO;
 using dradaria.agent.factory;

@@ -452,7 +452,7 @@ namespace agent.test
 				CredentialsConfig.Instance.Save();
 
 				WMIHelper.OSArchitecture str = WMIHelper.GetOSArchitecture();
-				if (str == WMIHelper.OSArchitecture.Bit64)
+				if (str == WMIHelper.OSArchitecture.SixtyFourBit)
 				{
 					// Add condition for logging 
 					if (Logger.IsDebugEnabled)
@@ -463,7 +463,7 @@ namespace agent.test
 					ApplianceConfig.Instance.Is64Bit = true;
 					ApplianceConfig.Instance.Save();
 				}
-				else if (str == WMIHelper.OSArchitecture.Bit32)
+				else if (str == WMIHelper.OSArchitecture.ThirtyTwoBit)
 				{
                     // Add condition for logging 
                     if ( Logger.IsDebugEnabled )

@@ -5,7 +5,6 @@ using log4net;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.factory;
-using dradaria.agent.framework.Diagnostics;
 
 namespace dradaria.agent.test.snmp
 {

@@ -1,0 +1,10 @@
+namespace EndpointSecurity
+{
+    public enum EndpointSecurityInstallationStatus
+    {
+        NotInstalled,
+        InstallationInProgress,
+        Installed,
+        UnmanagedAgentStructure
+    }
+}

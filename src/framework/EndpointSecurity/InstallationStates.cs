@@ -1,0 +1,10 @@
+namespace EndpointSecurity
+{
+    public enum InstallationStates
+    {
+        None,
+        Installing,
+        Installed,
+        FailedToInstallUnknownError
+    }
+}

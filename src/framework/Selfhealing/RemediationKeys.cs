@@ -1,0 +1,8 @@
+namespace dradaria.agent.framework.Selfhealing
+{
+    /// <summary>Self-healing status values reported to the server.</summary>
+    public static class RemediationKeys
+    {
+        public const string SH_MAXRETRIESREACHED = "MaxRetriesReached";
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace dradaria.agent.framework.serverproxy
+{
+    /// <summary>Central server contract type (XmlSerializer document).</summary>
+    [Serializable]
+    [System.Xml.Serialization.XmlInclude(typeof(T_ActivityResult2))]
+    public class T_ActivityResult
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace dradaria.agent.framework.util
+{
+    public delegate void ExecuteTaskDelegate(object arg);
+}
