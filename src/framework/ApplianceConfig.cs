@@ -58,6 +58,8 @@ namespace dradaria.agent.framework
         public int WorkScheduler { get; set; } = 10000;
         /// <summary>Seconds between two CheckConfig polls of the controller.</summary>
         public int CheckConfigInterval { get; set; } = 300;
+        /// <summary>TCP port of the Agent Monitor's remoting channel.</summary>
+        public int AgentMonitorPort { get; set; } = 8085;
         public bool WUAConfigUpdated { get; set; }
         public int RemoteTaskHandlerStartDelayMinutes { get; set; }
         /// <summary>Minutes between two simple asset scans of the logged-in user.</summary>

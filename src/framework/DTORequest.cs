@@ -39,6 +39,8 @@ namespace dradaria.agent.framework
         public DTORequest(Hashtable taskParameters)
         {
             SetTaskParameters(taskParameters);
+            int taskID;
+            if (taskParameters[Keys.TASK_ID] != null && int.TryParse(taskParameters[Keys.TASK_ID].ToString(), out taskID)) TaskID = taskID;
         }
 
         public int TaskID { get; set; }
