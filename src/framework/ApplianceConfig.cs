@@ -62,6 +62,7 @@ namespace dradaria.agent.framework
         public int RemoteTaskHandlerStartDelayMinutes { get; set; }
         /// <summary>Minutes between two simple asset scans of the logged-in user.</summary>
         public int CurrentLoggedInUserScanInterval { get; set; } = 60;
+        public string LogUploadUri { get; set; }
 
         public string ApplianceVersion
         {
