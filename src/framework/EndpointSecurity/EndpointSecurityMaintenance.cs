@@ -1,9 +1,16 @@
 using System;
+using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
 
 namespace EndpointSecurity
 {
+    /// <summary>
+    /// Endpoint security upkeep: settings changed outside the configuration, the installation catalog
+    /// and the flags that make the endpoint security tasks scan now.
+    /// </summary>
     public class EndpointSecurityMaintenance
     {
+        private static readonly AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(EndpointSecurityMaintenance)));
         private static readonly EndpointSecurityMaintenance instance = new EndpointSecurityMaintenance();
 
         public static EndpointSecurityMaintenance Instance
@@ -11,21 +18,34 @@ namespace EndpointSecurity
             get { return instance; }
         }
 
+        /// <summary>Set by the engine when it has a new report; the events services then scan now.</summary>
         public bool NewReportAvailable { get; set; }
 
+        /// <summary>Rebuilds the installation catalog: the status services report it at their next turn.</summary>
         public void RunUpdateCatalog()
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            AV1Config config = AV1Config.Instance;
+            config.InstallationInfoTime = DateTime.Now;
+            config.Save();
+            if (Logger.IsInfoEnabled) Logger.Info("Installation catalog updated");
         }
 
+        /// <summary>Sets a setting in force (a null value removes it) until the configuration is applied again.</summary>
         public void SetConfigValue(string key, string value)
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            AV1Config config = AV1Config.Instance;
+            lock (config)
+            {
+                config.Settings.RemoveAll(s => s.pKey == key);
+                if (value != null) config.Settings.Add(new T_ConfigValue { pKey = key, pValue = value });
+                config.Save();
+            }
+            if (Logger.IsInfoEnabled) Logger.InfoFormat("Endpoint security setting {0} set", key);
         }
 
         public bool IsNewInstallationInfoAvaialable(DateTime lastScanLocalTime)
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            return AV1Config.Instance.InstallationInfoTime > lastScanLocalTime;
         }
     }
 }

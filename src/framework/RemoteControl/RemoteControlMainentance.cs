@@ -1,5 +1,7 @@
 using System;
+using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.util;
 
 namespace RemoteControl
 {
@@ -8,6 +10,8 @@ namespace RemoteControl
     /// </summary>
     public class RemoteControlMainentance
     {
+        private static readonly AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(RemoteControlMainentance)));
+        private static readonly string[] ConfigFiles = { "RemoteSupportManager.xml", "VNC.xml" };
         private static readonly RemoteControlMainentance instance = new RemoteControlMainentance();
 
         public static RemoteControlMainentance Instance
@@ -15,19 +19,52 @@ namespace RemoteControl
             get { return instance; }
         }
 
+        /// <summary>Sets the kept RSM or VNC setting named key (its Key1) to value.</summary>
         public void SetConfigValue(string key, string value)
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            lock (this)
+            {
+                foreach (string fileName in ConfigFiles)
+                {
+                    T_Config[] configData;
+                    try
+                    {
+                        configData = Utility.ReadConfigData(fileName);
+                    }
+                    catch (System.IO.FileNotFoundException)
+                    {
+                        continue;
+                    }
+                    T_Config setting = Array.Find(configData, c => c.key1 == key);
+                    if (setting != null)
+                    {
+                        setting.values = new string[] { value };
+                        Utility.KeepConfigData(fileName, configData);
+                        if (Logger.IsInfoEnabled) Logger.InfoFormat("Remote control setting {0} set in {1}", key, fileName);
+                        return;
+                    }
+                }
+            }
+            throw new ArgumentException("No remote control setting " + key);
         }
 
         public void DealWithRSMConfigType(T_Config[] configData)
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            Keep(ConfigFiles[0], configData);
         }
 
         public void DealWithVNCConfigType(T_Config[] configData)
         {
-            throw new NotImplementedException("Integrations and helpers (issue 5)");
+            Keep(ConfigFiles[1], configData);
+        }
+
+        private void Keep(string fileName, T_Config[] configData)
+        {
+            lock (this)
+            {
+                Utility.KeepConfigData(fileName, configData);
+            }
+            if (Logger.IsInfoEnabled) Logger.InfoFormat("Remote control configuration kept in {0} ({1} items)", fileName, configData.Length);
         }
     }
 }
