@@ -18,7 +18,7 @@ namespace EndpointSecurity
             get { return instance; }
         }
 
-        /// <summary>Set by the engine when it has a new report; the events services then scan now.</summary>
+        /// <summary>True when the engine has a new report: the events services then scan now.</summary>
         public bool NewReportAvailable { get; set; }
 
         /// <summary>Rebuilds the installation catalog: the status services report it at their next turn.</summary>

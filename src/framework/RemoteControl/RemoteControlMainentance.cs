@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
@@ -31,7 +32,7 @@ namespace RemoteControl
                     {
                         configData = Utility.ReadConfigData(fileName);
                     }
-                    catch (System.IO.FileNotFoundException)
+                    catch (FileNotFoundException)
                     {
                         continue;
                     }

@@ -52,9 +52,9 @@ namespace dradaria.agent.util
             Check(WNetCancelConnection2(remoteName, 0, true));
         }
 
-        private void Check(int result)
+        private static void Check(int result)
         {
-            if (result != 0) throw new Win32Exception(result, remoteName + ": " + new Win32Exception(result).Message);
+            if (result != 0) throw new Win32Exception(result);
         }
     }
 }
