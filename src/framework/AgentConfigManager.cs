@@ -19,15 +19,15 @@ namespace dradaria.agent.framework
             EndpointSecurity.EndpointSecurityMaintenance.Instance.SetConfigValue(key, value);
         }
 
-        /// <summary>Sets each ApplianceConfig setting named by a value's key (case-insensitive) and saves.</summary>
+        /// <summary>Sets each ApplianceConfig or DiscoveryConfig setting named by a value's key (case-insensitive) and saves both.</summary>
         public static void UpdateApplianceConfig(T_ConfigValue[] configValues)
         {
-            ApplianceConfig config = ApplianceConfig.Instance;
             foreach (T_ConfigValue value in configValues)
             {
-                PropertyInfo property = typeof(ApplianceConfig).GetProperty(value.pKey ?? "",
-                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-                if (property == null || !property.CanWrite)
+                object config = ApplianceConfig.Instance;
+                PropertyInfo property = Setting(config, value.pKey);
+                if (property == null) property = Setting(config = DiscoveryConfig.Instance, value.pKey);
+                if (property == null)
                 {
                     if (Logger.IsDebugEnabled) Logger.Debug("No appliance setting named " + value.pKey);
                     continue;
@@ -41,7 +41,14 @@ namespace dradaria.agent.framework
                     Logger.Error("Invalid value " + value.pValue + " for appliance setting " + value.pKey, e);
                 }
             }
-            config.Save();
+            ApplianceConfig.Instance.Save();
+            DiscoveryConfig.Instance.Save();
+        }
+
+        private static PropertyInfo Setting(object config, string name)
+        {
+            PropertyInfo property = config.GetType().GetProperty(name ?? "", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            return property != null && property.CanWrite ? property : null;
         }
     }
 }
