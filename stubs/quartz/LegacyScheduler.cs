@@ -17,9 +17,10 @@ namespace Quartz
             scheduler.PauseTriggers(GroupMatcher<TriggerKey>.GroupEquals(groupName));
         }
 
+        /// <summary>Nothing to resume once the scheduler has stopped (a worker that ends after the stop).</summary>
         public void ResumeTriggerGroup(string groupName)
         {
-            scheduler.ResumeTriggers(GroupMatcher<TriggerKey>.GroupEquals(groupName));
+            if (!scheduler.IsShutdown) scheduler.ResumeTriggers(GroupMatcher<TriggerKey>.GroupEquals(groupName));
         }
     }
 }

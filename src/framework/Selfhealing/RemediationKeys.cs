@@ -4,5 +4,8 @@ namespace dradaria.agent.framework.Selfhealing
     public static class RemediationKeys
     {
         public const string SH_MAXRETRIESREACHED = "MaxRetriesReached";
+        public const string SH_SUCCESS = "Success";
+        public const string SH_FAILED = "Failed";
+        public const string SH_RESTARTSERVICE = "restartservice";
     }
 }
