@@ -112,7 +112,7 @@ namespace dradaria.agent.framework
             return next.HasValue ? next.Value.UtcDateTime : DateTime.MaxValue;
         }
 
-        /// <summary>Schedules handed to Quartz (remote execution tasks): each a scheduler type with its schedule.</summary>
+        /// <summary>Schedules handed to Quartz (remote execution tasks): each a scheduler type with its schedule; none runs once now.</summary>
         public void SetSchedules(T_KeyValuePair[] taskSchedules)
         {
             schedules.Clear();
@@ -123,7 +123,8 @@ namespace dradaria.agent.framework
                     schedules.Add(new DTO_Request_Schedule(s.Key, s.Value));
                 }
             }
-            schedulerType = schedules.Count > 0 ? schedules[0].SchedulerType : Keys.SCHEDULER_RUN_ONCE;
+            if (schedules.Count == 0) schedules.Add(new DTO_Request_Schedule(Keys.SCHEDULER_RUN_ONCE, "0"));
+            schedulerType = schedules[0].SchedulerType;
         }
 
         public void SetSchedules(string schedulerType, string schedule)

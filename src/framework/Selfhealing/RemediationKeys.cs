@@ -1,6 +1,6 @@
 namespace dradaria.agent.framework.Selfhealing
 {
-    /// <summary>Self-healing status values reported to the server.</summary>
+    /// <summary>Self-healing status values reported to the server, and the self-healing type that restarts a service.</summary>
     public static class RemediationKeys
     {
         public const string SH_MAXRETRIESREACHED = "MaxRetriesReached";

@@ -8,6 +8,7 @@ namespace dradaria.agent.framework.Selfhealing
     /// Applies a task's thresholds to its scan details: each detail's state and the task's current state.
     /// A detail whose value falls in a band [valueLow, valueHigh] takes the band's state; the data's state is the
     /// worst (highest) of the module's state and its details' states, and the task's state the worst of its data.
+    /// The status of a heal whose post retries are still running goes with the data.
     /// </summary>
     public class ThresholdEngine
     {
