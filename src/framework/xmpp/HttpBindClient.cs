@@ -1,17 +1,26 @@
-using System;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
+using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 
 namespace dradaria.agent.framework.xmpp
 {
     /// <summary>
-    /// Long-polls the server's http-bind endpoint and raises an event with each message.
+    /// Long-polls the server's http-bind endpoint and raises XmppUpdate with each message; a message
+    /// that is a T_KeyValuePair[] document (check config data) also raises XMPPCheckConfigMessageReceived.
     /// </summary>
-    public class HttpBindClient
+    public class HttpBindClient : LinkThread
     {
         public delegate void XMPPCheckConfigMessageReceivedEventHandler(T_KeyValuePair[] checkConfigData);
         public delegate void XmppUpdateHandler(string xmppMsg);
 
         private static readonly HttpBindClient instance = new HttpBindClient();
+        private readonly XmlSerializer checkConfigSerializer = new XmlSerializer(typeof(T_KeyValuePair[]));
+
+        private HttpBindClient() : base("HttpBindClient")
+        {
+        }
 
         public static HttpBindClient Instance
         {
@@ -21,14 +30,26 @@ namespace dradaria.agent.framework.xmpp
         public event XMPPCheckConfigMessageReceivedEventHandler XMPPCheckConfigMessageReceived;
         public event XmppUpdateHandler XmppUpdate;
 
-        public void Start()
+        protected override void Step()
         {
-            throw new NotImplementedException("Server link (issue 3)");
-        }
-
-        public void Stop()
-        {
-            throw new NotImplementedException("Server link (issue 3)");
+            string message = ServerProxy.Instance.Invoke("http-bind", null);
+            if (message == null)
+            {
+                Pause(ErrorPauseMilliseconds);
+                return;
+            }
+            if (message.Trim().Length == 0) return;
+            if (Logger.IsInfoEnabled) Logger.Info("http-bind message: " + message);
+            XmppUpdateHandler update = XmppUpdate;
+            if (update != null) update(message);
+            using (XmlReader reader = XmlReader.Create(new StringReader(message)))
+            {
+                XMPPCheckConfigMessageReceivedEventHandler checkConfig = XMPPCheckConfigMessageReceived;
+                if (checkConfig != null && checkConfigSerializer.CanDeserialize(reader))
+                {
+                    checkConfig((T_KeyValuePair[])checkConfigSerializer.Deserialize(reader));
+                }
+            }
         }
     }
 }
