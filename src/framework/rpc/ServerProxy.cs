@@ -290,7 +290,7 @@ namespace dradaria.agent.framework.rpc
             return default(T);
         }
 
-        internal static T FromXml<T>(string xml)
+        private static T FromXml<T>(string xml)
         {
             if (xml.Trim().Length == 0) return default(T);
             using (StringReader reader = new StringReader(xml))
