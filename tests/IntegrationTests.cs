@@ -20,7 +20,6 @@ namespace dradaria.agent.tests
 {
     public class IntegrationTests
     {
-        private const string NeedsServerLink = "Needs ServerProxy.GetConfig and the stand-in server (issue 3)";
         private static readonly Lazy<TaskHandler> Handler = new Lazy<TaskHandler>(() =>
         {
             TaskHandler handler = new TaskHandler(new NThreadPool(1, "ScanTaskThreadPool"));
@@ -105,7 +104,7 @@ namespace dradaria.agent.tests
             return (bool)AdditionalScanNow.Invoke(Handler.Value, new object[] { task });
         }
 
-        [Fact(Skip = NeedsServerLink)]
+        [Fact]
         public void WuaConfigMakesThePatchStatusTaskScanOnce()
         {
             DTORequest patchStatus = new DTORequest { ServiceID = 219 };
@@ -118,7 +117,7 @@ namespace dradaria.agent.tests
             Assert.False(ScansNow(patchStatus));
         }
 
-        [Fact(Skip = NeedsServerLink)]
+        [Fact]
         public void RemoteControlConfigIsKeptAndItsSettingsCanBeSet()
         {
             GetConfig(CheckConfigAdapter.ConfigType.RemoteSupportManager, "RemoteSupportManager.xml", Setting("Enabled", "true"));
@@ -131,7 +130,7 @@ namespace dradaria.agent.tests
             Assert.Equal("5901", Utility.ReadConfigData("VNC.xml")[0].values[0]);
         }
 
-        [Fact(Skip = NeedsServerLink)]
+        [Fact]
         public void EndpointSecurityConfigIsKeptAndReapplied()
         {
             GetConfig(CheckConfigAdapter.ConfigType.EndpointSecurity, "EndpointSecurity.xml",
