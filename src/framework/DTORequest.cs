@@ -235,7 +235,7 @@ namespace dradaria.agent.framework
 
         #region Threshold and self-healing
 
-        public bool Submit { get; set; }
+        public bool Submit { get; set; } = true;
         public int PretRetryCount { get; set; }
         public int PostRetryCount { get; set; }
         public bool RemediationInProgress { get; set; }

@@ -32,7 +32,7 @@ namespace dradaria.agent.module.tcp
                     stream.ReadTimeout = timeout;
                     if (!string.IsNullOrEmpty(command))
                     {
-                        byte[] bytes = Encoding.ASCII.GetBytes(command + "\r\n");
+                        byte[] bytes = Encoding.ASCII.GetBytes(command + "\r\n\r\n"); // a blank line ends a request line protocol's command
                         stream.Write(bytes, 0, bytes.Length);
                     }
                     byte[] buffer = new byte[4096];
