@@ -25,6 +25,26 @@ namespace dradaria.agent.module
             return new DTOResponse(new T_Data[] { data }, request.TaskID);
         }
 
+        /// <summary>The result of a remote execution or management task: one device's status ("0" is success) and message.</summary>
+        public static DTOResponse Remote(DTORequest request, string device, string status, string message)
+        {
+            T_ActivityResult2 activity = new T_ActivityResult2
+            {
+                DeviceURI = device,
+                Username = RemoteExecutionTaskKeys.LOCAL_SYSTEM,
+                Status = status,
+                Message = message
+            };
+            T_RemoteExecutionTaskResult result = new T_RemoteExecutionTaskResult
+            {
+                RemoteExecutionTaskID = request.TaskID,
+                Status = RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED,
+                StatusMessage = RemoteExecutionTaskKeys.EMPTY_MESSAGE,
+                DeviceResults = new T_ActivityResult[] { activity }
+            };
+            return new DTOResponse(new[] { result }, request.TaskID);
+        }
+
         public static string Parameter(DTORequest request, string key)
         {
             object value = request.getTaskParameter()[key];

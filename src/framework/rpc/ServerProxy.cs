@@ -205,6 +205,8 @@ namespace dradaria.agent.framework.rpc
         /// <summary>Posts in the session of this server, logging in first when there is none and again on a 401 answer.</summary>
         private string Post(string server, string path, byte[] content, object[] args)
         {
+            // An appliance not registered yet has no id to log in with.
+            if (path == "dms/applianceSelfRegistration") return Send(server, path, null, content, args);
             string session;
             lock (sessionLock)
             {

@@ -28,6 +28,7 @@ namespace dradaria.agent.module.tcp
                 using (TcpClient client = new TcpClient())
                 {
                     if (!client.ConnectAsync(host, int.Parse(port)).Wait(timeout)) throw new TimeoutException("Connect timed out");
+                    client.Client.Blocking = true;
                     NetworkStream stream = client.GetStream();
                     stream.ReadTimeout = timeout;
                     if (!string.IsNullOrEmpty(command))
