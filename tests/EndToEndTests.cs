@@ -1,0 +1,209 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using dradaria.agent.controller;
+using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
+using Xunit;
+
+namespace dradaria.agent.tests
+{
+    /// <summary>The programs as they start: the service against the stand-in central server, and TestMain.</summary>
+    public class EndToEndTests : IDisposable
+    {
+        private static readonly string[] BaseData =
+        {
+            "applianceSelfRegistration", "GetConfig.Appliance", "isConfigRequired", "ListModules",
+            "SendApplianceRestartedMessage", "getTaskStateStatusPriority"
+        };
+        private readonly StandIn server = new StandIn();
+        private readonly TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+        private AgentService service;
+
+        public EndToEndTests()
+        {
+            foreach (string name in BaseData)
+            {
+                File.Copy(Path.Combine(TestSupport.RepoRoot, "stubs", "server", "data", name + ".xml"), Path.Combine(server.Data, name + ".xml"));
+            }
+            server.Reply("CheckConfig", new[] { TestSupport.Pair("Appliance", DateTime.Now.Ticks.ToString()) }); // new to the agent
+            string modules = Path.Combine(server.Data, "files", "modules");
+            Directory.CreateDirectory(modules);
+            foreach (string dll in Directory.GetFiles(Path.Combine(TestSupport.RepoRoot, "out", "stubs", "modules"), "*.dll"))
+            {
+                File.Copy(dll, Path.Combine(modules, Path.GetFileName(dll)));
+            }
+            ApplianceConfig.Instance.WorkScheduler = 500;
+            ApplianceConfig.Instance.AgentMonitorPort = TestSupport.FreePort();
+            device.Start();
+        }
+
+        public void Dispose()
+        {
+            StopService();
+            device.Stop();
+            server.Dispose();
+        }
+
+        private void StartService(bool registered)
+        {
+            string key = Convert.ToBase64String(Encoding.ASCII.GetBytes("http://127.0.0.1:" + server.Port + "|-1|1"));
+            ApplianceConfig.Instance.CompletedRegistration = false;
+            service = new AgentService();
+            typeof(AgentService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(service, new object[] { new[] { "key=" + key, "username=agent", "password=secret", "Registered=" + (registered ? "1" : "0") } });
+        }
+
+        private void StopService()
+        {
+            if (service == null) return;
+            typeof(AgentService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            service = null;
+            log4net.Config.XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+        }
+
+        /// <summary>The server's scan task list: one GenericTcp task against the device this test opens.</summary>
+        private void ScanTaskAgainstTheDevice()
+        {
+            server.Reply("getTaskList", new[] { new T_TaskConfig2 { TaskID = 1001, ServiceID = 100, TargetURI = "127.0.0.1",
+                Parameter = new[]
+                {
+                    TestSupport.Value(Keys.SCAN_INTERVAL, "1"), TestSupport.Value(Keys.PORT, ((IPEndPoint)device.LocalEndpoint).Port.ToString()),
+                    TestSupport.Value(Keys.TIMEOUT_VAL, "30"), TestSupport.Value(Keys.SEND_CMD_STRING, "PING"), TestSupport.Value(Keys.VALIDATING_STRING, "PONG")
+                } } });
+        }
+
+        /// <summary>The device answers each connection's command with PONG, after the delay.</summary>
+        private void AnswerPong(int delayMilliseconds)
+        {
+            device.BeginAcceptTcpClient(result =>
+            {
+                try
+                {
+                    using (TcpClient client = device.EndAcceptTcpClient(result))
+                    {
+                        client.GetStream().Read(new byte[256], 0, 256);
+                        Thread.Sleep(delayMilliseconds);
+                        client.GetStream().Write(Encoding.ASCII.GetBytes("PONG\r\n"), 0, 6);
+                    }
+                    AnswerPong(delayMilliseconds);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }, null);
+        }
+
+        [Fact]
+        public void ServiceStartRunsTheServersScanTaskAndTheStandInStoresItsResult()
+        {
+            ScanTaskAgainstTheDevice();
+            AnswerPong(0);
+
+            StartService(true);
+
+            T_DataWithState result = (T_DataWithState)server.Received<T_Data[]>("submitScanResults-1")[0];
+            Assert.Equal(1001, result.TaskID);
+            Assert.Equal((int)Constant.eCategoryState.Normal, result.State);
+        }
+
+        [Fact]
+        public void SelfRegistrationComesBeforeTheControllerStarts()
+        {
+            StartService(false);
+
+            Assert.Equal("Agent", server.Received<T_ApplianceRegistration>("applianceSelfRegistration-1").ApplianceType);
+            server.Received<T_KeyValuePair[]>("applianceLogin-1");
+            Assert.True(File.GetLastWriteTimeUtc(Path.Combine(server.Data, "received", "applianceSelfRegistration-1.xml"))
+                <= File.GetLastWriteTimeUtc(Path.Combine(server.Data, "received", "applianceLogin-1.xml")));
+            Assert.True(ApplianceConfig.Instance.CompletedRegistration);
+            Assert.Equal(1, ApplianceConfig.Instance.ApplianceID);
+        }
+
+        [Fact]
+        public void RemoteExecutionTaskRunsOnItsSchedule()
+        {
+            server.Reply("getRemoteExecutionTaskList", new T_RemoteExecutionTask[] { new T_RemoteExecutionTask2
+            {
+                RemoteExecutionTaskID = 5001, DeviceURIs = "127.0.0.1", ExecuteTargets = new T_TargetConfig[0], Files = new T_RemoteExecutionTaskFile[0],
+                Properties = new[] { TestSupport.Value("Status", "Pending"), TestSupport.Value("RemoteExecutionType", "Script"), TestSupport.Value("CommandLine", "echo ran") },
+                Schedules = new[] { TestSupport.Pair(Keys.SCHEDULER_CRON_BASED, "0/2 * * * * ?") }
+            } });
+
+            StartService(true);
+
+            foreach (string name in new[] { "submitRemoteExecutionResults-1", "submitRemoteExecutionResults-2" })
+            {
+                T_RemoteExecutionTaskResult result = server.Received<T_RemoteExecutionTaskResult[]>(name)[0];
+                Assert.Equal(5001, result.RemoteExecutionTaskID);
+                Assert.Contains("ran", ((T_ActivityResult2)result.DeviceResults[0]).Message);
+            }
+        }
+
+        [Fact]
+        public void AgentMonitorGetsTheScanTaskListOverRemoting()
+        {
+            ScanTaskAgainstTheDevice();
+            AnswerPong(0);
+            StartService(true);
+            server.Received<T_Data[]>("submitScanResults-1");
+
+            IRemotingObject monitor = (IRemotingObject)Activator.GetObject(typeof(IRemotingObject),
+                "tcp://127.0.0.1:" + ApplianceConfig.Instance.AgentMonitorPort + "/RemotingObject");
+
+            Assert.Equal(1, monitor.GetScanTaskCount());
+            Assert.Contains("TaskID: 1001", monitor.GetScanTasks("*"));
+        }
+
+        [Fact]
+        public void ServiceStopEndsTheWorkerThreads()
+        {
+            ScanTaskAgainstTheDevice();
+            AnswerPong(20000);
+            StartService(true);
+            Hashtable busy = null;
+            Assert.True(TestSupport.Eventually(() => SharedObjects.instance.taskThreadPool != null
+                && (busy = SharedObjects.instance.taskThreadPool.GetBusyThreadTable()).Count > 0));
+            NWorkerThread worker = null;
+            foreach (NWorkerThread w in busy.Values) worker = w;
+            Thread thread = (Thread)typeof(NWorkerThread).GetField("mThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker);
+
+            StopService();
+
+            Assert.Equal(AgentStatus.Stop, StatusMachine.Instance.Status);
+            Assert.True(thread.Join(5000));
+        }
+
+        [Fact]
+        public void TestMainRunsTheVeritasModuleOnTheJobLogFolder()
+        {
+            string modules = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "modules");
+            Directory.CreateDirectory(modules);
+            File.Copy(Path.Combine(TestSupport.RepoRoot, "out", "stubs", "modules", "VeritasModule.dll"), Path.Combine(modules, "VeritasModule.dll"), true);
+            string folder = "/Documents and Settings/Administrator/Desktop"; // TestMain's C:\Documents and Settings\Administrator\Desktop
+            Directory.CreateDirectory(folder);
+            string jobLog = Path.Combine(folder, "bex" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(jobLog, "Job ended: Failed");
+            try
+            {
+                Type testMain = typeof(dradaria.agent.test.GenericTest).Assembly.GetType("dradaria.agent.test.TestMain");
+                testMain.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+
+                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "log", "agent.log");
+                using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    Assert.Contains("Failed jobs: " + Path.GetFileName(jobLog), reader.ReadToEnd());
+                }
+            }
+            finally
+            {
+                File.Delete(jobLog);
+            }
+        }
+    }
+}
