@@ -10,6 +10,7 @@ using dradaria.agent.controller;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using Xunit;
+using static dradaria.agent.tests.TestSupport;
 
 namespace dradaria.agent.tests
 {
@@ -31,7 +32,7 @@ namespace dradaria.agent.tests
             {
                 File.Copy(Path.Combine(TestSupport.RepoRoot, "stubs", "server", "data", name + ".xml"), Path.Combine(server.Data, name + ".xml"));
             }
-            server.Reply("CheckConfig", new[] { TestSupport.Pair("Appliance", DateTime.Now.Ticks.ToString()) }); // new to the agent
+            server.Reply("CheckConfig", new[] { Pair("Appliance", DateTime.Now.Ticks.ToString()) }); // new to the agent
             string modules = Path.Combine(server.Data, "files", "modules");
             Directory.CreateDirectory(modules);
             foreach (string dll in Directory.GetFiles(Path.Combine(TestSupport.RepoRoot, "out", "stubs", "modules"), "*.dll"))
@@ -39,7 +40,7 @@ namespace dradaria.agent.tests
                 File.Copy(dll, Path.Combine(modules, Path.GetFileName(dll)));
             }
             ApplianceConfig.Instance.WorkScheduler = 500;
-            ApplianceConfig.Instance.AgentMonitorPort = TestSupport.FreePort();
+            ApplianceConfig.Instance.AgentMonitorPort = FreePort();
             device.Start();
         }
 
@@ -73,8 +74,8 @@ namespace dradaria.agent.tests
             server.Reply("getTaskList", new[] { new T_TaskConfig2 { TaskID = 1001, ServiceID = 100, TargetURI = "127.0.0.1",
                 Parameter = new[]
                 {
-                    TestSupport.Value(Keys.SCAN_INTERVAL, "1"), TestSupport.Value(Keys.PORT, ((IPEndPoint)device.LocalEndpoint).Port.ToString()),
-                    TestSupport.Value(Keys.TIMEOUT_VAL, "30"), TestSupport.Value(Keys.SEND_CMD_STRING, "PING"), TestSupport.Value(Keys.VALIDATING_STRING, "PONG")
+                    Value(Keys.SCAN_INTERVAL, "1"), Value(Keys.PORT, ((IPEndPoint)device.LocalEndpoint).Port.ToString()),
+                    Value(Keys.TIMEOUT_VAL, "30"), Value(Keys.SEND_CMD_STRING, "PING"), Value(Keys.VALIDATING_STRING, "PONG")
                 } } });
         }
 
@@ -131,8 +132,8 @@ namespace dradaria.agent.tests
             server.Reply("getRemoteExecutionTaskList", new T_RemoteExecutionTask[] { new T_RemoteExecutionTask2
             {
                 RemoteExecutionTaskID = 5001, DeviceURIs = "127.0.0.1", ExecuteTargets = new T_TargetConfig[0], Files = new T_RemoteExecutionTaskFile[0],
-                Properties = new[] { TestSupport.Value("Status", "Pending"), TestSupport.Value("RemoteExecutionType", "Script"), TestSupport.Value("CommandLine", "echo ran") },
-                Schedules = new[] { TestSupport.Pair(Keys.SCHEDULER_CRON_BASED, "0/2 * * * * ?") }
+                Properties = new[] { Value("Status", "Pending"), Value("RemoteExecutionType", "Script"), Value("CommandLine", "echo ran") },
+                Schedules = new[] { Pair(Keys.SCHEDULER_CRON_BASED, "0/2 * * * * ?") }
             } });
 
             StartService(true);
@@ -167,7 +168,7 @@ namespace dradaria.agent.tests
             AnswerPong(20000);
             StartService(true);
             Hashtable busy = null;
-            Assert.True(TestSupport.Eventually(() => SharedObjects.instance.taskThreadPool != null
+            Assert.True(Eventually(() => SharedObjects.instance.taskThreadPool != null
                 && (busy = SharedObjects.instance.taskThreadPool.GetBusyThreadTable()).Count > 0));
             NWorkerThread worker = null;
             foreach (NWorkerThread w in busy.Values) worker = w;

@@ -9,20 +9,12 @@ using dradaria.agent.framework.Communication.APC;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.Selfhealing;
 using Xunit;
+using static dradaria.agent.tests.TestSupport;
 
 namespace dradaria.agent.tests
 {
     public class FrameworkCoreTests
     {
-        private static T_ConfigValue Value(string key, string value)
-        {
-            return new T_ConfigValue { pKey = key, pValue = value };
-        }
-
-        private static T_KeyValuePair Pair(string key, string value)
-        {
-            return new T_KeyValuePair { Key = key, Value = value };
-        }
 
         [Fact]
         public void BuildRequestTakesParametersThresholdsAndSelfHealing()

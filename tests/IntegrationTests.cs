@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using System.Xml.Serialization;
 using dradaria.agent.common;
 using dradaria.agent.controller;
 using dradaria.agent.framework;
@@ -15,6 +14,7 @@ using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using EndpointSecurity;
 using Xunit;
+using static dradaria.agent.tests.TestSupport;
 
 namespace dradaria.agent.tests
 {
@@ -27,15 +27,6 @@ namespace dradaria.agent.tests
             return handler;
         });
         private static readonly MethodInfo AdditionalScanNow = typeof(TaskHandler).GetMethod("AdditionalScanNow", BindingFlags.NonPublic | BindingFlags.Instance);
-
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static string TempFolder()
         {
@@ -72,30 +63,21 @@ namespace dradaria.agent.tests
         private static void GetConfig(CheckConfigAdapter.ConfigType configType, string keptFile, params T_Config[] configData)
         {
             File.Delete(ConfigFile.PathOf(keptFile));
-            string data = TempFolder();
-            using (FileStream file = File.Create(Path.Combine(data, "GetConfig." + configType + ".xml")))
+            using (StandIn server = new StandIn())
             {
-                new XmlSerializer(typeof(T_Config[])).Serialize(file, configData);
-            }
-            int port = FreePort();
-            string server = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "out", "stubs", "StandInServer.exe");
-            Process process = StartServer("mono", server + " http://127.0.0.1:" + port + "/ " + data, port);
-            ServerConfig.Instance.ServerIP = "127.0.0.1";
-            ServerConfig.Instance.Protocol = "http";
-            ServerConfig.Instance.Port = port;
-            ManualResetEvent handled = new ManualResetEvent(false);
-            TaskHandler.ConfigUpdatedEventHandler onUpdated = type => { if (type == configType) handled.Set(); };
-            Handler.Value.ConfigUpdated += onUpdated;
-            try
-            {
-                CheckConfigAdapter.Instance.ForceGetConfig(configType);
-                Assert.True(handled.WaitOne(30000), configType + " was not handled");
-            }
-            finally
-            {
-                Handler.Value.ConfigUpdated -= onUpdated;
-                process.Kill();
-                Directory.Delete(data, true);
+                server.Reply("GetConfig." + configType, configData);
+                ManualResetEvent handled = new ManualResetEvent(false);
+                TaskHandler.ConfigUpdatedEventHandler onUpdated = type => { if (type == configType) handled.Set(); };
+                Handler.Value.ConfigUpdated += onUpdated;
+                try
+                {
+                    CheckConfigAdapter.Instance.ForceGetConfig(configType);
+                    Assert.True(handled.WaitOne(30000), configType + " was not handled");
+                }
+                finally
+                {
+                    Handler.Value.ConfigUpdated -= onUpdated;
+                }
             }
         }
 

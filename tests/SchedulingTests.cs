@@ -14,6 +14,7 @@ using dradaria.agent.framework.util;
 using log4net;
 using log4net.Appender;
 using Xunit;
+using static dradaria.agent.tests.TestSupport;
 
 namespace dradaria.agent.tests
 {
@@ -144,7 +145,7 @@ namespace dradaria.agent.tests
                 handler.ProcessTasks();
                 Assert.False(handler.GetTaskTable().ContainsKey("4711"));
                 Assert.True(handler.GetNextExecutionTime().ContainsKey("4711"));
-                WaitFor(() => (task.getTaskParameter()["Runs"] as int? ?? 0) >= 2);
+                Assert.True(Eventually(() => (task.getTaskParameter()["Runs"] as int? ?? 0) >= 2));
                 Assert.False(task.getTaskParameter().ContainsKey("Overlapped"));
 
                 task.setFlaggedForDeletion(true);
@@ -212,28 +213,13 @@ namespace dradaria.agent.tests
         {
             task.getTaskParameter()["cpu"] = cpu;
             Assert.True(pool.getWorkerThread().ProcessRequest(task));
-            WaitFor(() => pool.GetBusyThreadTable().Count == 0);
+            Assert.True(Eventually(() => pool.GetBusyThreadTable().Count == 0));
             return (DTOResponse)task.getTaskParameter()["Response"];
         }
 
         private int Heals()
         {
             return File.Exists(marker) ? File.ReadAllLines(marker).Length : 0;
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(20);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(50);
-            }
-        }
-
-        private static T_ConfigValue Value(string key, string value)
-        {
-            return new T_ConfigValue { pKey = key, pValue = value };
         }
 
         private static T_ThresholdBasicConfiguration Band(string low, string high, int state)

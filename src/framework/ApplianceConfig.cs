@@ -8,7 +8,7 @@ namespace dradaria.agent.framework
     /// The appliance's own settings, kept in out/config/ApplianceConfig.xml.
     /// </summary>
     [Serializable]
-    public class ApplianceConfig
+    public class ApplianceConfig : SavedConfig<ApplianceConfig>
     {
         public enum AgentDeployType
         {
@@ -19,26 +19,7 @@ namespace dradaria.agent.framework
             Workgroup_Windows
         }
 
-        private static ApplianceConfig instance;
-        private static readonly object instanceLock = new object();
 
-        /// <summary>Loaded from out/config on first use; defaults where no file exists.</summary>
-        public static ApplianceConfig Instance
-        {
-            get
-            {
-                lock (instanceLock)
-                {
-                    if (instance == null) instance = ConfigFile.Load<ApplianceConfig>();
-                    return instance;
-                }
-            }
-        }
-
-        public void Save()
-        {
-            ConfigFile.Save(this);
-        }
 
         public int ApplianceID { get; set; } = -1;
         public int CustomerID { get; set; }

@@ -6,29 +6,8 @@ namespace dradaria.agent.framework
     /// Discovery settings and flags: kept in out/config/DiscoveryConfig.xml.
     /// </summary>
     [Serializable]
-    public class DiscoveryConfig
+    public class DiscoveryConfig : SavedConfig<DiscoveryConfig>
     {
-        private static DiscoveryConfig instance;
-        private static readonly object instanceLock = new object();
-
-        /// <summary>Loaded from out/config on first use; defaults where no file exists.</summary>
-        public static DiscoveryConfig Instance
-        {
-            get
-            {
-                lock (instanceLock)
-                {
-                    if (instance == null) instance = ConfigFile.Load<DiscoveryConfig>();
-                    return instance;
-                }
-            }
-        }
-
-        public void Save()
-        {
-            ConfigFile.Save(this);
-        }
-
         public string AsigraDLL { get; set; }
         public bool DiscoFoundNewPatchInfo { get; set; }
         public int AssetDiscoApplianceID { get; set; }

@@ -9,28 +9,8 @@ namespace EndpointSecurity
     /// The endpoint security state and settings in force, kept in out/config/AV1Config.xml.
     /// </summary>
     [Serializable]
-    public class AV1Config
+    public class AV1Config : SavedConfig<AV1Config>
     {
-        private static AV1Config instance;
-        private static readonly object instanceLock = new object();
-
-        public static AV1Config Instance
-        {
-            get
-            {
-                lock (instanceLock)
-                {
-                    if (instance == null) instance = ConfigFile.Load<AV1Config>();
-                    return instance;
-                }
-            }
-        }
-
-        public void Save()
-        {
-            ConfigFile.Save(this);
-        }
-
         public EndpointSecurityInstallationStatus EndpointSecurityInstallationStatus { get; set; }
         public InstallationStates InstallationState { get; set; }
         public int AVEventsServiceTaskID { get; set; }
