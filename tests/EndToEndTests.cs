@@ -9,6 +9,7 @@ using System.Threading;
 using dradaria.agent.controller;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
+using log4net.Appender;
 using Xunit;
 using static dradaria.agent.tests.TestSupport;
 
@@ -32,6 +33,8 @@ namespace dradaria.agent.tests
             {
                 File.Copy(Path.Combine(TestSupport.RepoRoot, "stubs", "server", "data", name + ".xml"), Path.Combine(server.Data, name + ".xml"));
             }
+            string appliance = Path.Combine(server.Data, "GetConfig.Appliance.xml"); // the server's settings: work timer every 500 ms
+            File.WriteAllText(appliance, File.ReadAllText(appliance).Replace("<string>10000</string>", "<string>500</string>"));
             server.Reply("CheckConfig", new[] { Pair("Appliance", DateTime.Now.Ticks.ToString()) }); // new to the agent
             string modules = Path.Combine(server.Data, "files", "modules");
             Directory.CreateDirectory(modules);
@@ -124,6 +127,22 @@ namespace dradaria.agent.tests
                 <= File.GetLastWriteTimeUtc(Path.Combine(server.Data, "received", "applianceLogin-1.xml")));
             Assert.True(ApplianceConfig.Instance.CompletedRegistration);
             Assert.Equal(1, ApplianceConfig.Instance.ApplianceID);
+        }
+
+        [Fact]
+        public void ASelfRegistrationNoServerAnswersIsRetriedAndNotTakenForARefusal()
+        {
+            ServerConfig.Instance.Port = FreePort(); // nothing listens there
+            service = new AgentService();
+            typeof(AgentService).GetField("SelfRegTimer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, new Timer(state => { }));
+            typeof(AgentService).GetField("UninstallTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, DateTime.MinValue);
+            MemoryAppender log = new MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log);
+
+            typeof(AgentService).GetMethod("OnSelfRegTimer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null });
+
+            Assert.Contains(log.GetEvents(), e => e.RenderedMessage == "SelfReg: Registration failed, retrying in 30 minutes");
+            Assert.Null(typeof(AgentService).GetField("controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)); // no uninstall
         }
 
         [Fact]

@@ -160,6 +160,38 @@ namespace dradaria.agent.tests
         }
 
         [Fact]
+        public void ARemoteTaskWhoseSchedulesChangeFiresOnlyOnTheNewOnes()
+        {
+            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
+            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
+            handler.Start();
+            try
+            {
+                foreach (T_KeyValuePair[] schedules in new[]
+                {
+                    new[] { Pair(Keys.SCHEDULER_CRON_BASED, "0 0 0 1 1 ? 2099"), Pair(Keys.SCHEDULER_CRON_BASED, "0/2 * * * * ?") },
+                    new[] { Pair(Keys.SCHEDULER_CRON_BASED, "0 0 0 1 1 ? 2099") }
+                })
+                {
+                    DTORequest task = DTORequestBuilder.BuildRemoteTaskRequest(new T_RemoteExecutionTask2
+                    {
+                        RemoteExecutionTaskID = 7106, ExecuteTargets = new T_TargetConfig[0], Schedules = schedules,
+                        Properties = new[] { Value("Status", "Pending"), Value("RemoteExecutionType", "Script") }
+                    });
+                    task.setImplementationClass(typeof(SchedulingModule).FullName, ModuleDll);
+                    handler.GetTaskTable()["7106"] = task;
+                    handler.ProcessTasks();
+                }
+
+                Assert.Equal(2099, handler.GetNextExecutionTime()["7106"].Year);
+            }
+            finally
+            {
+                handler.Stop();
+            }
+        }
+
+        [Fact]
         public void ManagementTaskMaintenanceReportsAnExitedProcessWithItsSavedOutput()
         {
             Process exited = Process.Start("true");

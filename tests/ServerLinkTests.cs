@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Serialization;
 using CentralServer;
@@ -52,12 +53,11 @@ namespace dradaria.agent.tests
         }
 
         [Fact]
-        public void ACallNoServerAnswersGivesNull()
+        public void ACallNoServerAnswersThrows()
         {
             ServerConfig.Instance.BackupServerIP = "backup.invalid";
 
-            Assert.Null(ServerProxy.Instance.CheckConfig());
-            Assert.Null(ServerProxy.Instance.GetConfig(new[] { "Appliance" }));
+            Assert.Throws<WebException>(() => ServerProxy.Instance.CheckConfig());
         }
 
         [Fact]
@@ -133,6 +133,28 @@ namespace dradaria.agent.tests
             finally
             {
                 handler.Stop();
+                StatusMachine.Instance.Status = AgentStatus.Stop;
+            }
+        }
+
+        [Fact]
+        public void ATaskListThatFailedIsFetchedAgainOnTheNextPoll()
+        {
+            server.Reply("ListModules", new[] { new T_MMS_Module { Filename = "TCPModule.dll", ServiceID = 100, ClassName = "dradaria.agent.module.tcp.GenericTcp", SchedulerType = Keys.SCHEDULER_INTERVAL_BASED } });
+            server.Reply("isConfigRequired", new[] { Pair("scantask", "false") });
+            StatusMachine.Instance.Status = AgentStatus.ConfigUpdated;
+            TaskHandler handler = new TaskHandler(new NThreadPool(1, "ScanTaskThreadPool"));
+            MethodInfo updateTasks = typeof(TaskHandler).GetMethod("ExecuteUpdateTasks", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                updateTasks.Invoke(handler, new object[] { new[] { CheckConfigAdapter.ConfigType.ScanTask } }); // getTaskList: 404
+                server.Reply("getTaskList", new[] { new T_TaskConfig2 { TaskID = 1002, ServiceID = 100, TargetURI = "127.0.0.1", Parameter = new[] { Value(Keys.SCAN_INTERVAL, "5") } } });
+                updateTasks.Invoke(handler, new object[] { new[] { CheckConfigAdapter.ConfigType.Appliance } });
+
+                Assert.NotNull(TaskRequestTableAdapter.Instance.GetDTORequestDelegateTarget(1002));
+            }
+            finally
+            {
                 StatusMachine.Instance.Status = AgentStatus.Stop;
             }
         }

@@ -1,5 +1,5 @@
 // Example: an Agent Monitor client. Asks the running agent over .NET Remoting for its status,
-// its scan tasks and its worker threads. Usage: mono AgentMonitor.exe [host] [port]
+// its scan and action tasks and its worker threads. Usage: mono AgentMonitor.exe [host] [port]
 using System;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -19,6 +19,8 @@ namespace dradaria.agent.examples
             Console.WriteLine("Status: " + agent.GetServerStatus());
             Console.WriteLine("Scan tasks: " + agent.GetScanTaskCount());
             Console.WriteLine(agent.GetScanTasks("*"));
+            Console.WriteLine("Action tasks: " + agent.GetActionTaskCount());
+            Console.WriteLine(agent.GetActionTasks("*"));
             Console.WriteLine("Threads: " + agent.GetTotalThreadCount() + " total, " + agent.GetBusyThreadCount() + " busy");
         }
     }

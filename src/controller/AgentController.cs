@@ -6,6 +6,7 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.util;
 using dradaria.agent.framework.xmpp;
 using log4net;
 
@@ -14,7 +15,8 @@ namespace dradaria.agent.controller
     /// <summary>
     /// Starts the controller layer: the two worker pools, the task handlers, the submitting thread,
     /// the management task maintenance, the http-bind link and the Agent Monitor's remoting object;
-    /// then runs the due tasks every WorkScheduler ms and polls CheckConfig every CheckConfigInterval s.
+    /// then runs the due tasks every WorkScheduler ms and polls CheckConfig every CheckConfigInterval s
+    /// (both as the server's appliance settings change them), and watches the worker threads.
     /// </summary>
     public class AgentController
     {
@@ -27,6 +29,8 @@ namespace dradaria.agent.controller
         private TcpChannel monitorChannel;
         private Timer workTimer;
         private Timer checkConfigTimer;
+        private int workPeriod;
+        private int checkConfigPeriod;
         private int working;
 
         public void start()
@@ -62,8 +66,11 @@ namespace dradaria.agent.controller
                 if (Logger.IsErrorEnabled) Logger.Error("Failed to open the Agent Monitor channel on port " + config.AgentMonitorPort, e);
             }
 
-            workTimer = new Timer(OnWorkTimer, null, config.WorkScheduler, config.WorkScheduler);
-            checkConfigTimer = new Timer(OnCheckConfigTimer, null, 0, config.CheckConfigInterval * 1000L);
+            workPeriod = config.WorkScheduler;
+            checkConfigPeriod = config.CheckConfigInterval;
+            workTimer = new Timer(OnWorkTimer, null, workPeriod, workPeriod);
+            checkConfigTimer = new Timer(OnCheckConfigTimer, null, 0, checkConfigPeriod * 1000L);
+            CriticalThreads.Instance.Start();
             if (Logger.IsInfoEnabled) Logger.Info("AgentController.start() end");
         }
 
@@ -106,6 +113,17 @@ namespace dradaria.agent.controller
             if (configType == CheckConfigAdapter.ConfigType.Appliance && StatusMachine.Instance.Status != AgentStatus.Stop)
             {
                 StatusMachine.Instance.Status = AgentStatus.ConfigUpdated;
+                ApplianceConfig config = ApplianceConfig.Instance;
+                if (config.WorkScheduler != workPeriod)
+                {
+                    workPeriod = config.WorkScheduler;
+                    workTimer.Change(workPeriod, workPeriod);
+                }
+                if (config.CheckConfigInterval != checkConfigPeriod)
+                {
+                    checkConfigPeriod = config.CheckConfigInterval;
+                    checkConfigTimer.Change(checkConfigPeriod * 1000L, checkConfigPeriod * 1000L);
+                }
             }
         }
 

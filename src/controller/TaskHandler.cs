@@ -926,6 +926,15 @@ namespace dradaria.agent.controller
 
          }
 
+         if ((!mActionTaskStarted) || mActiontaskUpdate)
+         {
+            if (UpdateActionTask(mActionTaskStarted))
+            {
+               mActionTaskStarted = true;
+               mActiontaskUpdate = false;
+            }
+         }
+
          mStarted = true;
 
          if (logger.IsDebugEnabled) logger.Debug("TaskHandler.ExecuteUpdateTasks() : End");

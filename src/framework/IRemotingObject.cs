@@ -30,6 +30,7 @@ namespace dradaria.agent.framework
         string GetProbeRepositoryServerMessage();
         string RunESMaintenance_UpdateCatalog();
         string StopOnDemandScan(string ScanID);
+        string ReApplyAV1ConfigFiles();
         string DoCheckConfig();
         string DoGetConfig_Appliance();
         string DoGetConfig_EndpointSecurity();

@@ -25,6 +25,7 @@ namespace QTaskScheduler
                 {
                     triggers.Add(BuildTrigger(schedule, taskId + "_" + triggers.Count, taskId));
                 }
+                QuartzExtended.Instance.QScheduler.DeleteJob(job.Key); // with the triggers of the old schedules
                 QuartzExtended.Instance.QScheduler.ScheduleJob(job, triggers, true);
                 if (Logger.IsInfoEnabled) Logger.InfoFormat("TaskID: {0} scheduled with {1} trigger(s)", taskId, triggers.Count);
                 return true;

@@ -73,13 +73,8 @@ namespace dradaria.agent.framework.rpc
             }
             DTOResponse response = (DTOResponse)queue.Peek();
             bool scan = IsScan(response);
-            int[] deleted;
-            if (!ServerProxy.Instance.Call(scan ? "submitScanResults" : "submitRemoteExecutionResults",
-                scan ? (object)response.GetData() : response.GetRemoteExecutionResults(), out deleted, "taskID", response.getId()))
-            {
-                Pause(ErrorPauseMilliseconds);
-                return;
-            }
+            int[] deleted = ServerProxy.Instance.Call<int[]>(scan ? "submitScanResults" : "submitRemoteExecutionResults",
+                scan ? (object)response.GetData() : response.GetRemoteExecutionResults(), "taskID", response.getId());
             queue.Dequeue();
             foreach (int taskID in deleted ?? new int[0])
             {

@@ -16,8 +16,6 @@ namespace dradaria.agent.framework.rpc
     /// </summary>
     public class ServerProxy
     {
-        /// <summary>Minutes before self-registration is tried again when no server answered.</summary>
-        private const int NoAnswerRetryMinutes = 5;
         private static readonly AgentLog Logger = new AgentLog(LogManager.GetLogger(typeof(ServerProxy)));
         private static readonly ServerProxy instance = new ServerProxy();
 
@@ -32,13 +30,7 @@ namespace dradaria.agent.framework.rpc
 
         public bool applianceSelfRegistration(T_ApplianceRegistration registration, ref int applianceID, ref int retryMinutes, ref string message)
         {
-            T_KeyValuePair[] answer;
-            if (!Call("applianceSelfRegistration", registration, out answer))
-            {
-                message = "No server answered";
-                retryMinutes = NoAnswerRetryMinutes;
-                return false;
-            }
+            T_KeyValuePair[] answer = Call<T_KeyValuePair[]>("applianceSelfRegistration", registration);
             applianceID = Out<int>(answer, "applianceID");
             retryMinutes = Out<int>(answer, "retryMinutes");
             message = Out<string>(answer, "message");
@@ -55,8 +47,7 @@ namespace dradaria.agent.framework.rpc
             List<T_Config> configs = new List<T_Config>();
             foreach (string configType in configTypes)
             {
-                T_Config[] part;
-                if (!Call("GetConfig/" + Uri.EscapeDataString(configType), null, out part)) return null;
+                T_Config[] part = Get<T_Config[]>("GetConfig/" + Uri.EscapeDataString(configType));
                 if (part != null) configs.AddRange(part);
             }
             return configs.ToArray();
@@ -64,8 +55,16 @@ namespace dradaria.agent.framework.rpc
 
         public bool isConfigRequired(out bool appliance, out bool scanmodule, out bool scantask, out bool reload, out bool job, out bool actionmodule, out bool actiontask, out bool discoverymodule, out bool discoveryjob, out bool remoteexecutiontask, out bool statePriority)
         {
-            T_KeyValuePair[] answer;
-            bool answered = Call("isConfigRequired", null, out answer);
+            T_KeyValuePair[] answer = null;
+            bool answered = true;
+            try
+            {
+                answer = Get<T_KeyValuePair[]>("isConfigRequired");
+            }
+            catch (Exception)
+            {
+                answered = false; // logged by Invoke; the caller reads false as "the call failed"
+            }
             appliance = Out<bool>(answer, "appliance");
             scanmodule = Out<bool>(answer, "scanmodule");
             scantask = Out<bool>(answer, "scantask");
@@ -140,16 +139,14 @@ namespace dradaria.agent.framework.rpc
 
         /// <summary>
         /// Calls /dms/{operation} with the document of body and the scalar arguments (name, value, ...);
-        /// false when no server answered 200, else the answer's document is in result.
+        /// the answer's document. Throws when no server answered 200.
         /// </summary>
-        internal bool Call<T>(string operation, object body, out T result, params object[] args)
+        internal T Call<T>(string operation, object body, params object[] args)
         {
-            string answer = Invoke("dms/" + operation, body, args);
-            result = answer == null ? default(T) : FromXml<T>(answer);
-            return answer != null;
+            return FromXml<T>(Invoke("dms/" + operation, body, args));
         }
 
-        /// <summary>POSTs to the path of the server, then of each backup server; the body of the first 200 answer, or null.</summary>
+        /// <summary>POSTs to the path of the server, then of each backup server; the body of the first 200 answer. Throws the last failure when none answered.</summary>
         internal string Invoke(string path, object body, params object[] args)
         {
             byte[] content = body == null ? new byte[0] : ToXml(body);
@@ -158,6 +155,7 @@ namespace dradaria.agent.framework.rpc
             {
                 if (backup.Trim().Length > 0 && !servers.Contains(backup.Trim())) servers.Add(backup.Trim());
             }
+            Exception failure = null;
             foreach (string server in servers)
             {
                 try
@@ -166,10 +164,11 @@ namespace dradaria.agent.framework.rpc
                 }
                 catch (Exception e)
                 {
+                    failure = e;
                     if (Logger.IsErrorEnabled) Logger.ErrorFormat("{0} failed on server {1}: {2}", path, server, e.Message);
                 }
             }
-            return null;
+            throw failure;
         }
 
         internal static string ServerUrl(string server)
@@ -197,9 +196,7 @@ namespace dradaria.agent.framework.rpc
 
         private T Get<T>(string operation, params object[] args)
         {
-            T result;
-            Call(operation, null, out result, args);
-            return result;
+            return Call<T>(operation, null, args);
         }
 
         /// <summary>Posts in the session of this server, logging in first when there is none and again on a 401 answer.</summary>

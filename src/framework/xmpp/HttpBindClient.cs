@@ -33,11 +33,6 @@ namespace dradaria.agent.framework.xmpp
         protected override void Step()
         {
             string message = ServerProxy.Instance.Invoke("http-bind", null);
-            if (message == null)
-            {
-                Pause(ErrorPauseMilliseconds);
-                return;
-            }
             if (message.Trim().Length == 0) return;
             if (Logger.IsInfoEnabled) Logger.Info("http-bind message: " + message);
             XmppUpdateHandler update = XmppUpdate;
