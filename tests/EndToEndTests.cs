@@ -127,6 +127,8 @@ namespace dradaria.agent.tests
                 <= File.GetLastWriteTimeUtc(Path.Combine(server.Data, "received", "applianceLogin-1.xml")));
             Assert.True(ApplianceConfig.Instance.CompletedRegistration);
             Assert.Equal(1, ApplianceConfig.Instance.ApplianceID);
+            // the controller starts on the timer's thread; it has started once the server's settings came through its timers
+            Assert.True(Eventually(() => StatusMachine.Instance.Status == AgentStatus.ConfigUpdated));
         }
 
         [Fact]

@@ -87,8 +87,6 @@ namespace dradaria.agent.tests
         {
             server.Reply("submitScanResults", new[] { 7 });
             DataSender sender = DataSender.getInstance();
-            sender.getScanTaskQueue().Clear(); // results other tests' scans left behind
-            sender.getNonScanTaskQueue().Clear();
             sender.EnqueueForSubmit(new DTOResponse(new T_Data[] { new T_DataWithState { TaskID = 7, State = 2 } }, 7), "7_Once");
             sender.EnqueueForSubmit(new DTOResponse(new[] { new T_RemoteExecutionTaskResult { RemoteExecutionTaskID = 8 } }, 8), 8);
             RemotingObject monitor = new RemotingObject();

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml.Serialization;
 using CentralServer;
 using dradaria.agent.framework;
+using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 
 namespace dradaria.agent.tests
@@ -62,6 +63,8 @@ namespace dradaria.agent.tests
             ServerConfig.Instance.Port = Port;
             ServerConfig.Instance.BackupServerIP = null;
             ServerConfig.Instance.Proxy = null;
+            DataSender.getInstance().getScanTaskQueue().Clear(); // results other tests' scans left behind
+            DataSender.getInstance().getNonScanTaskQueue().Clear();
         }
 
         public void Dispose()
