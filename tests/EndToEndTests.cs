@@ -183,6 +183,31 @@ namespace dradaria.agent.tests
         }
 
         [Fact]
+        public void AnActionTaskListedAgainIsStillCounted()
+        {
+            server.Reply("getRemediationTaskList", new[] { Action(6001) });
+            StartService(true);
+            Assert.True(Eventually(() => StatusMachine.Instance.Status == AgentStatus.ConfigUpdated)); // the controller has started
+            IRemotingObject monitor = (IRemotingObject)Activator.GetObject(typeof(IRemotingObject),
+                "tcp://127.0.0.1:" + ApplianceConfig.Instance.AgentMonitorPort + "/RemotingObject");
+            Assert.True(Eventually(() => monitor.GetActionTaskCount() == 1));
+            server.Reply("getRemediationTaskList", new[] { Action(6001), Action(6002) }); // 6001 listed again, then a new one
+            server.Reply("isConfigRequired", new[] { Pair("actiontask", "true") });
+            server.Reply("CheckConfig", new[] { Pair("ActionTask", DateTime.Now.Ticks.ToString()) });
+
+            CheckConfigAdapter.Instance.CheckConfig(null);
+
+            Assert.True(Eventually(() => monitor.GetActionTasks("*").Contains("TaskID: 6002")));
+            Assert.Equal(2, monitor.GetActionTaskCount());
+        }
+
+        private static T_Action Action(int id)
+        {
+            return new T_Action { ActionID = id, ActionName = "Restart", ActionType = "Script",
+                Parameters = new[] { new T_Parameter { TaskID = id, PKey = "CommandLine", PValue = "echo" } } };
+        }
+
+        [Fact]
         public void ServiceStopEndsTheWorkerThreads()
         {
             ScanTaskAgainstTheDevice();
