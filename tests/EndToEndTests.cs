@@ -71,6 +71,13 @@ namespace dradaria.agent.tests
             log4net.Config.XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
         }
 
+        /// <summary>The running agent's remoting object, as the Agent Monitor reaches it.</summary>
+        private static IRemotingObject AgentMonitor()
+        {
+            return (IRemotingObject)Activator.GetObject(typeof(IRemotingObject),
+                "tcp://127.0.0.1:" + ApplianceConfig.Instance.AgentMonitorPort + "/RemotingObject");
+        }
+
         /// <summary>The server's scan task list: one GenericTcp task against the device this test opens.</summary>
         private void ScanTaskAgainstTheDevice()
         {
@@ -175,8 +182,7 @@ namespace dradaria.agent.tests
             StartService(true);
             server.Received<T_Data[]>("submitScanResults-1");
 
-            IRemotingObject monitor = (IRemotingObject)Activator.GetObject(typeof(IRemotingObject),
-                "tcp://127.0.0.1:" + ApplianceConfig.Instance.AgentMonitorPort + "/RemotingObject");
+            IRemotingObject monitor = AgentMonitor();
 
             Assert.Equal(1, monitor.GetScanTaskCount());
             Assert.Contains("TaskID: 1001", monitor.GetScanTasks("*"));
@@ -188,8 +194,7 @@ namespace dradaria.agent.tests
             server.Reply("getRemediationTaskList", new[] { Action(6001) });
             StartService(true);
             Assert.True(Eventually(() => StatusMachine.Instance.Status == AgentStatus.ConfigUpdated)); // the controller has started
-            IRemotingObject monitor = (IRemotingObject)Activator.GetObject(typeof(IRemotingObject),
-                "tcp://127.0.0.1:" + ApplianceConfig.Instance.AgentMonitorPort + "/RemotingObject");
+            IRemotingObject monitor = AgentMonitor();
             Assert.True(Eventually(() => monitor.GetActionTaskCount() == 1));
             server.Reply("getRemediationTaskList", new[] { Action(6001), Action(6002) }); // 6001 listed again, then a new one
             server.Reply("isConfigRequired", new[] { Pair("actiontask", "true") });
