@@ -911,7 +911,8 @@ namespace dradaria.agent
 
             // A failed attempt re-arms the one-shot timer with retryMinutes turned into
             // milliseconds: 30 minutes becomes 1,800,000 ms, and a 0 from the server makes it fire
-            // again at once.
+            // again at once. StopService may have cleared the timer meanwhile.
+            Timer selfRegTimer = SelfRegTimer;
             if (!success)
             {
                 if (Logger.IsInfoEnabled)
@@ -920,12 +921,14 @@ namespace dradaria.agent
                 }
 
                 // retry after 
-                SelfRegTimer.Change((int)(retryMinutes * 60000), Timeout.Infinite);
+                if (selfRegTimer != null)
+                    selfRegTimer.Change((int)(retryMinutes * 60000), Timeout.Infinite);
             }
             else
             {
                 // Destroy the timer
-                SelfRegTimer.Dispose();
+                if (selfRegTimer != null)
+                    selfRegTimer.Dispose();
                 // Disposing and clearing the timer stops further attempts and keeps StopService
                 // from disposing it a second time.
                 SelfRegTimer = null;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -54,13 +55,18 @@ namespace dradaria.agent.tests
             server.Dispose();
         }
 
+        /// <summary>The activation key: the stand-in server, appliance id -1, type 1.</summary>
+        private string Key
+        {
+            get { return Convert.ToBase64String(Encoding.ASCII.GetBytes("http://127.0.0.1:" + server.Port + "|-1|1")); }
+        }
+
         private void StartService(bool registered)
         {
-            string key = Convert.ToBase64String(Encoding.ASCII.GetBytes("http://127.0.0.1:" + server.Port + "|-1|1"));
             ApplianceConfig.Instance.CompletedRegistration = false;
             service = new AgentService();
             typeof(AgentService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(service, new object[] { new[] { "key=" + key, "username=agent", "password=secret", "Registered=" + (registered ? "1" : "0") } });
+                .Invoke(service, new object[] { new[] { "key=" + Key, "username=agent", "password=secret", "Registered=" + (registered ? "1" : "0") } });
         }
 
         private void StopService()
@@ -229,6 +235,39 @@ namespace dradaria.agent.tests
 
             Assert.Equal(AgentStatus.Stop, StatusMachine.Instance.Status);
             Assert.True(thread.Join(5000));
+        }
+
+        [Fact]
+        public void TheConsoleLauncherStopsTheControllerOnCtrlCAndExits()
+        {
+            // Mono hands Ctrl-C to a program only on a terminal: script gives the launcher one, and Ctrl-C is typed into it
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qfec \"mono ControllerMain.exe key=" + Key + " username=agent password=secret Registered=1\" /dev/null")
+            {
+                WorkingDirectory = Path.Combine(TestSupport.RepoRoot, "out", "bin"), UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            StringBuilder output = new StringBuilder();
+            Func<string> printed = () => { lock (output) return output.ToString(); };
+            using (Process launcher = Process.Start(start))
+            {
+                try
+                {
+                    launcher.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+                    launcher.BeginOutputReadLine();
+                    Assert.True(Eventually(() => printed().Contains("Controller started"), 60));
+
+                    launcher.StandardInput.Write('\x03');
+                    launcher.StandardInput.Flush();
+
+                    Assert.True(launcher.WaitForExit(30000));
+                    launcher.WaitForExit();
+                    Assert.Contains("Agent Stopped.", printed());
+                }
+                finally
+                {
+                    if (!launcher.HasExited) launcher.Kill();
+                }
+            }
         }
 
         [Fact]

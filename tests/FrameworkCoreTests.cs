@@ -68,6 +68,17 @@ namespace dradaria.agent.tests
         }
 
         [Fact]
+        public void AVeritasDiscoveryJobWithASettingWithoutValueIsBuiltWithItsOtherSettings()
+        {
+            DTORequest request = DTORequestBuilder.BuildVeritasDiscoTaskRequest(new T_DiscoveryJobConfig
+            {
+                DiscoveryJobID = 31, Configs = new[] { Value("VERITAS_DIRECTORY", "../log"), Value("VERITAS_PREFIX", null) }
+            }, "31");
+
+            Assert.Equal("../log", request.getTaskParameter()["VERITAS_DIRECTORY"]);
+        }
+
+        [Fact]
         public void CheckConfigKeepsTheHighestValuePerTypeAndSkipsUnknownTypes()
         {
             List<CheckConfigAdapter.ConfigType> raised = new List<CheckConfigAdapter.ConfigType>();

@@ -100,6 +100,19 @@ namespace dradaria.agent.tests
         }
 
         [Fact]
+        public void ApplianceConfigKeepsTheServersProbeList()
+        {
+            Func<string, T_Config> probe = host => new T_Config { valuetype = "probe",
+                complexValues = new T_Config[] { Setting("uri", host), Setting("token", "shhh") } };
+
+            GetConfig(CheckConfigAdapter.ConfigType.Appliance, "ApplianceConfig.xml", new T_Config { key1 = "Appliance",
+                complexValues = new T_Config[] { new T_Config { key1 = "ProbeList", valuetype = "probelist", complexValues = new[] { probe("probe-a"), probe("probe-b") } } } });
+
+            Assert.Equal(new[] { "probe-a", "probe-b" }, ApplianceConfig.Instance.ProbeRepositoryEndpoints.Select(p => p.Host));
+            Assert.Equal("shhh", ApplianceConfig.Instance.ProbeRepositoryEndpoints[0].AuthenticationKey);
+        }
+
+        [Fact]
         public void RemoteControlConfigIsKeptAndItsSettingsCanBeSet()
         {
             GetConfig(CheckConfigAdapter.ConfigType.RemoteSupportManager, "RemoteSupportManager.xml", Setting("Enabled", "true"));

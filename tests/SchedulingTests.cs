@@ -133,13 +133,7 @@ namespace dradaria.agent.tests
             handler.Start();
             try
             {
-                DTORequest task = DTORequestBuilder.BuildManagementTaskRequest(new T_ManagementTask
-                {
-                    TaskType = "WSUSServerCleanUp",
-                    TaskID = 4711,
-                    Properties = new[] { Value(Keys.SCHEDULER_TYPE, Keys.SCHEDULER_CRON_BASED), Value(Keys.REMOTE_SCHEDULE, "0/2 * * * * ?") }
-                });
-                task.setImplementationClass(typeof(SchedulingModule).FullName, ModuleDll);
+                DTORequest task = ManagementTask(4711, "0/2 * * * * ?");
                 handler.GetTaskTable()["4711"] = task;
 
                 handler.ProcessTasks();
@@ -157,6 +151,60 @@ namespace dradaria.agent.tests
             {
                 handler.Stop();
             }
+        }
+
+        [Fact]
+        public void AScheduledTaskThatFoundEveryWorkerBusyRunsOnALaterTrigger()
+        {
+            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
+            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
+            handler.Start();
+            try
+            {
+                OccupyEveryWorker();
+                DTORequest task = ManagementTask(4713, "0/1 * * * * ?"); // its first triggers fire while every worker is busy
+                handler.GetTaskTable()["4713"] = task;
+                handler.ProcessTasks();
+
+                Assert.True(Eventually(() => (task.getTaskParameter()["Runs"] as int? ?? 0) >= 1));
+            }
+            finally
+            {
+                handler.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheAgentMonitorListsTheBusyWorkersOfTheRemoteTaskPoolToo()
+        {
+            NThreadPool scanPool = SharedObjects.instance.taskThreadPool, remotePool = SharedObjects.instance.remoteTaskThreadPool;
+            SharedObjects.instance.taskThreadPool = new NThreadPool(1, "ScanTaskThreadPool");
+            SharedObjects.instance.remoteTaskThreadPool = pool;
+            try
+            {
+                OccupyEveryWorker();
+
+                Assert.Contains("TaskId: 4720", new RemotingObject().GetBusyThreads("*"));
+            }
+            finally
+            {
+                SharedObjects.instance.taskThreadPool = scanPool;
+                SharedObjects.instance.remoteTaskThreadPool = remotePool;
+            }
+        }
+
+        [Fact]
+        public void ClosingThePoolEndsEveryBusyWorker()
+        {
+            OccupyEveryWorker();
+            FieldInfo thread = typeof(NWorkerThread).GetField("mThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            Thread[] workers = pool.GetBusyThreadTable().Values.Cast<NWorkerThread>().Select(w => (Thread)thread.GetValue(w)).ToArray();
+            StatusMachine.Instance.Status = AgentStatus.Stop;
+
+            pool.Close();
+
+            Assert.True(workers.Length > 1);
+            Assert.All(workers, w => Assert.True(w.Join(2000))); // before their tasks would have ended
         }
 
         [Fact]
@@ -219,6 +267,30 @@ namespace dradaria.agent.tests
 
             Assert.DoesNotContain(ManagementTaskMaintenanceConfig.Instance.GetRecords(logger).Cast<ManagementTaskMaintenanceConfig.ProcessStatusInfo>(), r => r.RemoteExecutionID == 4712);
             Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("|||||Output:cleaned up"));
+        }
+
+        private static DTORequest ManagementTask(int id, string cron)
+        {
+            DTORequest task = DTORequestBuilder.BuildManagementTaskRequest(new T_ManagementTask
+            {
+                TaskType = "WSUSServerCleanUp",
+                TaskID = id,
+                Properties = new[] { Value(Keys.SCHEDULER_TYPE, Keys.SCHEDULER_CRON_BASED), Value(Keys.REMOTE_SCHEDULE, cron) }
+            });
+            task.setImplementationClass(typeof(SchedulingModule).FullName, ModuleDll);
+            return task;
+        }
+
+        /// <summary>Every worker the pool may have runs a 2.5 s task (task ids from 4720 on).</summary>
+        private void OccupyEveryWorker()
+        {
+            NWorkerThread worker;
+            for (int id = 4720; (worker = pool.getWorkerThread()) != null; id++)
+            {
+                DTORequest busy = new DTORequest { TaskID = id };
+                busy.setImplementationClass(typeof(SchedulingModule).FullName, ModuleDll);
+                Assert.True(worker.ProcessRequest(busy));
+            }
         }
 
         private DTORequest ScanTask(params string[] selfHealing)

@@ -138,7 +138,8 @@ namespace dradaria.agent.controller
             {
                 this.logger.InfoFormat("ForceGetConfig(\"{0}\") - begin", configType);
             }
-            this.NewCheckConfigDataReceived(new ConfigType[] { configType }, false);
+            if (NewCheckConfigDataReceived != null)
+                this.NewCheckConfigDataReceived(new ConfigType[] { configType }, false);
             if (this.logger.IsInfoEnabled)
             {
                 this.logger.Info("ForceGetConfig - end");
@@ -261,6 +262,15 @@ namespace dradaria.agent.controller
                         if (this.logger.IsErrorEnabled)
                         {
                             this.logger.ErrorFormat("Unknown ConfigType receieved: {0}", kvp.Key);
+                        }
+                        continue;
+                    }
+                    long value;
+                    if (!long.TryParse(kvp.Value, out value))
+                    {
+                        if (this.logger.IsErrorEnabled)
+                        {
+                            this.logger.ErrorFormat("Invalid value for ConfigType {0}: {1}", kvp.Key, kvp.Value);
                         }
                         continue;
                     }

@@ -51,6 +51,7 @@ namespace dradaria.agent.controller
         //  Check the status of the tasks every 15 min
         private void CheckStatus(object state)
         {
+            lock (lockProcessing) // the same records as ProcessCallback
             try
             {
                 if (logger.IsInfoEnabled) logger.Info("ManagementTaskMaintenance Timer fired.");

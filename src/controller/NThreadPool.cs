@@ -103,7 +103,7 @@ namespace dradaria.agent.controller
 				{
 					if(Logger.IsDebugEnabled){Logger.Debug("NThreadPool.Close() : Begin");}
 
-					IEnumerator keys = busyThreadMap.Values.GetEnumerator();
+					IEnumerator keys = new ArrayList(busyThreadMap.Values).GetEnumerator(); // a copy: a stopped worker removes itself from the map
 					while (keys.MoveNext())
 					{
 						NWorkerThread thread = (NWorkerThread)keys.Current;

@@ -313,16 +313,18 @@ namespace dradaria.agent.controller
 			try
 			{
 				Hashtable htBusyThreadTable = null;
+				string szThreads = "";
 				if(SharedObjects.instance.taskThreadPool!=null)
 				{
 					htBusyThreadTable=SharedObjects.instance.taskThreadPool.GetBusyThreadTable();
-					return GetThreads(ref htBusyThreadTable,WorkThreadId);
+					szThreads += GetThreads(ref htBusyThreadTable,WorkThreadId);
 				}
 				if(SharedObjects.instance.remoteTaskThreadPool!=null)
 				{
 					htBusyThreadTable=SharedObjects.instance.remoteTaskThreadPool.GetBusyThreadTable();
-					return GetThreads(ref htBusyThreadTable,WorkThreadId);
+					szThreads += GetThreads(ref htBusyThreadTable,WorkThreadId);
 				}
+				return szThreads;
 			}catch(System.Exception){}
 
 			return "";
@@ -592,7 +594,7 @@ namespace dradaria.agent.controller
 			string szPendingJob = "";
 			try
 			{
-				if (SharedObjects.instance.taskHandler != null)
+				if (SharedObjects.instance.remoteTaskHandler != null)
 				{
 					Dictionary<string, DateTime> dicJob = SharedObjects.instance.remoteTaskHandler.GetNextExecutionTime();
                     foreach (string key in dicJob.Keys)

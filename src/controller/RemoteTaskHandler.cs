@@ -384,7 +384,7 @@ namespace dradaria.agent.controller
 			}
 		}
 
-	    private void SendToNWorkerThread(DTORequest request, string CallerName)
+	    private bool SendToNWorkerThread(DTORequest request, string CallerName)
 	    {
 	        if (logger.IsInfoEnabled)
 	        {
@@ -405,6 +405,7 @@ namespace dradaria.agent.controller
 	            logger.WarnFormat("TaskID:{0} : {1}, All Remote exe threads are busy, failed to scan task.", 
 	                request.TaskID, CallerName);
 	        }
+	        return exeStatus;
 	    }
 	    //For Management Task
 		private void UpdateManagementTasks()
@@ -551,7 +552,7 @@ namespace dradaria.agent.controller
             }
 
 			//trigger started, pause the group so that this trigger doesn't run in parallel
-			//Resume will be called when scanning completes
+			//Resume will be called when scanning completes, or below when no worker takes the task
 			Context.Scheduler.PauseTriggerGroup(Context.JobDetail.Name);
 
 			if (logger.IsInfoEnabled) 
@@ -559,7 +560,8 @@ namespace dradaria.agent.controller
                 logger.InfoFormat("Received a Remote task from QScheduler. TaskID:{0}", 
                     request.TaskID);
 			}
-            SendToNWorkerThread(request, "UpdateFromQTrigger()");
+            if (!SendToNWorkerThread(request, "UpdateFromQTrigger()"))
+                Context.Scheduler.ResumeTriggerGroup(Context.JobDetail.Name);
 		}
 
 		private void StopQuartzScheduler()

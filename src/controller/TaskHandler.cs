@@ -366,7 +366,7 @@ namespace dradaria.agent.controller
                         var probeRepositoriesConfigData = new List<ProbeRepositoryEndpoint>();
                         
                         // Only grab the probe entries.
-                        if (pCfg.complexValues != null && pCfg.complexValues.Length > 0 && pCfg.complexValues[0].key1 == "probe")
+                        if (pCfg.complexValues != null && pCfg.complexValues.Length > 0 && pCfg.complexValues[0].valuetype == "probe")
                         {
                            foreach (T_Config pCfgProbe in pCfg.complexValues)
                            {
@@ -380,7 +380,7 @@ namespace dradaria.agent.controller
                                  httpsUriProbe = pCfgProbe.complexValues[0].values[0];
                               }
 
-                              if (pCfgProbe.complexValues[1].key1 == "token")
+                              if (pCfgProbe.complexValues.Length > 1 && pCfgProbe.complexValues[1].key1 == "token")
                               {
                                  authCodeProbe = pCfgProbe.complexValues[1].values[0];
                               }

@@ -314,7 +314,10 @@ namespace dradaria.agent.factory
             parameters.Add(Keys.TASK_ID, taskId);
             foreach (T_ConfigValue t in targetParams)
             {
-                parameters.Add(t.pKey.Trim(), t.pValue.Trim());
+                if (t.pValue != null)
+                    parameters.Add(t.pKey.Trim(), t.pValue.Trim());
+                else
+                    logger.ErrorFormat("T_DiscoveryJobConfig KEY:{0} Value is NULL", t.pKey.Trim());
             }
 
             DTORequest.SetTaskParameters(parameters);

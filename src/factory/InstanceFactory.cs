@@ -65,7 +65,8 @@ namespace dradaria.agent.factory
                             Logger.Info("Preparing to retrieve singleton instance of : " + className);
                         BindingFlags bindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance;                     
                         retVal = classType.InvokeMember(classType.Name, bindingFlags, null, null, null) as NBaseModule;
-                        instanceMap.Add(className, retVal);
+                        if (retVal != null)
+                            instanceMap.Add(className, retVal);
                         if (Logger.IsInfoEnabled)
                             Logger.Info("Successfully retrieved singleton instance of : " + className);
                     }

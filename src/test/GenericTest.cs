@@ -35,12 +35,16 @@ namespace dradaria.agent.test
 				
 				WNetConnection nc = new WNetConnection("test\\testuser", "password", @"\\192.168.40.158\Admin$");
 				nc.Connect();
-				if ( !FileIOHelper.DirectoryExists(nc,dstRemoteFolder) ) {
-					FileIOHelper.CreateDiretory(nc, dstRemoteFolder);
-				}
+				try {
+					if ( !FileIOHelper.DirectoryExists(nc,dstRemoteFolder) ) {
+						FileIOHelper.CreateDiretory(nc, dstRemoteFolder);
+					}
 
-				FileIOHelper.Copy(nc,srcFolder + "\\" + fileName, dstRemoteFolder + "\\" + fileName);
-				nc.Disconnect();
+					FileIOHelper.Copy(nc,srcFolder + "\\" + fileName, dstRemoteFolder + "\\" + fileName);
+				}
+				finally {
+					nc.Disconnect();
+				}
 				Console.WriteLine("Test compeleted.");
 			}
 			catch(Exception e) {

@@ -8,7 +8,7 @@ namespace dradaria.agent.test
 {
     class HttpsTest
     {
-        public static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(HTTPTest)));
+        public static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(HttpsTest)));
         public void start()
         {
             if (Logger.IsInfoEnabled) Logger.Info("1. Simulating a sucessful scan with all parameters");

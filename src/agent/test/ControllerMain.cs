@@ -62,13 +62,14 @@ namespace agent.test
 		{
 			AgentController controller = new AgentController();
 			bool stopAgentFlag = false;
-			// The handler runs on a separate thread and only raises stopAgentFlag; the controller
-			// is stopped by the polling loop below, not inside the handler.
+			// The handler runs on a separate thread and only raises stopAgentFlag, cancelling the
+			// termination; the controller is stopped by the polling loop below, not inside the handler.
 			Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
 			{
 				Console.WriteLine(" Ctr-C signal received. Stop agent and exit.");
 				if (!m_CtrCHandled)
 				{
+					e.Cancel = true;
 					m_CtrCHandled = true;
 					stopAgentFlag = true;
 				}
@@ -85,11 +86,12 @@ namespace agent.test
 				System.Threading.Thread.Sleep(1000);
 			}
 			// Reached only after the Ctrl-C handler has set the flag, and the controller is
-			// stopped on the thread that started it.
+			// stopped on the thread that started it; then the process exits.
 			controller.stop();
 
 			if (Logger.IsInfoEnabled)
 				Logger.Info("*********** Agent Stopped.");
+			Environment.Exit(0);
 		}
 
 		/// <summary>
