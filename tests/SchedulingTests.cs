@@ -128,10 +128,7 @@ namespace dradaria.agent.tests
         [Fact]
         public void AManagementTaskIsScheduledFiresOnAWorkerNotWhileItRunsAndIsRemoved()
         {
-            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
-            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
-            handler.Start();
-            try
+            WithRemoteTaskHandler(handler =>
             {
                 DTORequest task = ManagementTask(4711, "0/2 * * * * ?");
                 handler.GetTaskTable()["4711"] = task;
@@ -146,20 +143,13 @@ namespace dradaria.agent.tests
                 handler.GetTaskTable()["4711"] = task;
                 handler.ProcessTasks();
                 Assert.False(handler.GetNextExecutionTime().ContainsKey("4711"));
-            }
-            finally
-            {
-                handler.Stop();
-            }
+            });
         }
 
         [Fact]
         public void AScheduledTaskThatFoundEveryWorkerBusyRunsOnALaterTrigger()
         {
-            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
-            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
-            handler.Start();
-            try
+            WithRemoteTaskHandler(handler =>
             {
                 OccupyEveryWorker();
                 DTORequest task = ManagementTask(4713, "0/1 * * * * ?"); // its first triggers fire while every worker is busy
@@ -167,11 +157,7 @@ namespace dradaria.agent.tests
                 handler.ProcessTasks();
 
                 Assert.True(Eventually(() => (task.getTaskParameter()["Runs"] as int? ?? 0) >= 1));
-            }
-            finally
-            {
-                handler.Stop();
-            }
+            });
         }
 
         [Fact]
@@ -210,10 +196,7 @@ namespace dradaria.agent.tests
         [Fact]
         public void ARemoteTaskWhoseSchedulesChangeFiresOnlyOnTheNewOnes()
         {
-            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
-            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
-            handler.Start();
-            try
+            WithRemoteTaskHandler(handler =>
             {
                 foreach (T_KeyValuePair[] schedules in new[]
                 {
@@ -232,11 +215,7 @@ namespace dradaria.agent.tests
                 }
 
                 Assert.Equal(2099, handler.GetNextExecutionTime()["7106"].Year);
-            }
-            finally
-            {
-                handler.Stop();
-            }
+            });
         }
 
         [Fact]
@@ -267,6 +246,22 @@ namespace dradaria.agent.tests
 
             Assert.DoesNotContain(ManagementTaskMaintenanceConfig.Instance.GetRecords(logger).Cast<ManagementTaskMaintenanceConfig.ProcessStatusInfo>(), r => r.RemoteExecutionID == 4712);
             Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("|||||Output:cleaned up"));
+        }
+
+        /// <summary>Runs the test against a started RemoteTaskHandler on the pool (no start delay), and stops it.</summary>
+        private void WithRemoteTaskHandler(Action<RemoteTaskHandler> test)
+        {
+            ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes = 0;
+            RemoteTaskHandler handler = new RemoteTaskHandler(pool);
+            handler.Start();
+            try
+            {
+                test(handler);
+            }
+            finally
+            {
+                handler.Stop();
+            }
         }
 
         private static DTORequest ManagementTask(int id, string cron)

@@ -276,14 +276,14 @@ namespace dradaria.agent.controller
                     }
                     if (newCheckConfigValues.ContainsKey(configType))
                     {
-                        if (long.Parse(kvp.Value) > newCheckConfigValues[configType])
+                        if (value > newCheckConfigValues[configType])
                         {
-                            newCheckConfigValues[configType] = long.Parse(kvp.Value);
+                            newCheckConfigValues[configType] = value;
                         }
                     }
                     else
                     {
-                        newCheckConfigValues.Add(configType, long.Parse(kvp.Value));
+                        newCheckConfigValues.Add(configType, value);
                     }
                 }
                 #endregion
