@@ -103,10 +103,10 @@ namespace dradaria.agent.controller
 				{
 					if(Logger.IsDebugEnabled){Logger.Debug("NThreadPool.Close() : Begin");}
 
-					IEnumerator keys = new ArrayList(busyThreadMap.Values).GetEnumerator(); // a copy: a stopped worker removes itself from the map
-					while (keys.MoveNext())
+					IEnumerator busyThreads = new ArrayList(busyThreadMap.Values).GetEnumerator(); // a copy: a stopped worker removes itself from the map
+					while (busyThreads.MoveNext())
 					{
-						NWorkerThread thread = (NWorkerThread)keys.Current;
+						NWorkerThread thread = (NWorkerThread)busyThreads.Current;
 						
 						try 
 						{ 

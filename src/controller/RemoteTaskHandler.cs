@@ -90,10 +90,10 @@ namespace dradaria.agent.controller
 						{
 							try
 							{
-								DTORequest task2 = (DTORequest) this.mTaskTable[taskID.ToString()];
+								DTORequest existTask = (DTORequest) this.mTaskTable[taskID.ToString()];
 								this.mTaskTable.Remove(taskID.ToString());
 								QSchedulerUtil.RemoveTaskFromQSchedule(request, Keys.Q_REMOTEEXECUTION_TASK);
-								TaskCleanUp(task2);
+								TaskCleanUp(existTask);
 								continue;
 							}
 							catch(Exception x)

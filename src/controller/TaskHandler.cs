@@ -1474,13 +1474,13 @@ namespace dradaria.agent.controller
                         {
                            String jStr_Details = "Retrieved interface tasks from central server:" + System.Environment.NewLine;
 
-                           foreach (T_InterfaceJob assetTask in jobTasks)
+                           foreach (T_InterfaceJob interfaceTask in jobTasks)
                            {
                               jStr_Details += String.Format("Job ID: {0}, CustomerID: {1}, ApplianceID: {2}, Community: {3}, DeviceID: {4}," +
                                  " DeviceURI: {5}, JobState: {6}, JobExpiry: {7}, NotifyOnFailure: {8}, NotifyOnSuccess: {9}, SNMPPort: {10}, SNMPVersion: {11}, " +
-                                 "UserNotificationPreferenceID: {12}", assetTask.InterfaceJobID, assetTask.CustomerID, assetTask.ApplianceID, assetTask.Community,
-                                 assetTask.DeviceID, assetTask.DeviceURI, assetTask.JobState, assetTask.JobExpiry, assetTask.NotifyOnFailure, assetTask.NotifyOnSuccess,
-                                 assetTask.SNMPPort, assetTask.SNMPVersion, assetTask.UserNotificationPreferenceID);
+                                 "UserNotificationPreferenceID: {12}", interfaceTask.InterfaceJobID, interfaceTask.CustomerID, interfaceTask.ApplianceID, interfaceTask.Community,
+                                 interfaceTask.DeviceID, interfaceTask.DeviceURI, interfaceTask.JobState, interfaceTask.JobExpiry, interfaceTask.NotifyOnFailure, interfaceTask.NotifyOnSuccess,
+                                 interfaceTask.SNMPPort, interfaceTask.SNMPVersion, interfaceTask.UserNotificationPreferenceID);
                               jStr_Details += System.Environment.NewLine;
                            }
 
@@ -1563,32 +1563,32 @@ namespace dradaria.agent.controller
                   {
                      try
                      {
-                        String jStr_AssetTaskDetails = "Retrieved action tasks from central server:" + System.Environment.NewLine;
+                        String jStr_ActionTaskDetails = "Retrieved action tasks from central server:" + System.Environment.NewLine;
                         foreach (T_Action Task in actionTasks)
                         {
-                           jStr_AssetTaskDetails += String.Format("Action ID: {0}, ActionName: {1}, ActionType: {2}, Parameters: ",
+                           jStr_ActionTaskDetails += String.Format("Action ID: {0}, ActionName: {1}, ActionType: {2}, Parameters: ",
                            Task.ActionID, Task.ActionName, Task.ActionType);
                            foreach (T_Parameter itemP in Task.Parameters)
                            {
-                              jStr_AssetTaskDetails += String.Format("({0}/{1}) ", itemP.PKey, itemP.PValue);
+                              jStr_ActionTaskDetails += String.Format("({0}/{1}) ", itemP.PKey, itemP.PValue);
                            }
-                           jStr_AssetTaskDetails += System.Environment.NewLine;
+                           jStr_ActionTaskDetails += System.Environment.NewLine;
                         }
-                        logger.Debug(jStr_AssetTaskDetails);
+                        logger.Debug(jStr_ActionTaskDetails);
 
-                        jStr_AssetTaskDetails = "All DTORequest objects in ActionTable:" + System.Environment.NewLine;
+                        jStr_ActionTaskDetails = "All DTORequest objects in ActionTable:" + System.Environment.NewLine;
                         foreach (DTORequest item in mActionTable.Values)
                         {
-                           jStr_AssetTaskDetails += String.Format("Task ID: {0}, ServiceID: {1}, Type: {2}, DllName: {3}, ClassName: {4}, Parameters: ",
+                           jStr_ActionTaskDetails += String.Format("Task ID: {0}, ServiceID: {1}, Type: {2}, DllName: {3}, ClassName: {4}, Parameters: ",
                               item.TaskID, item.ServiceID, item.GetType(), item.DLLName, item.ImplementationClassName);
                            IDictionaryEnumerator itemP = item.getTaskParameter().GetEnumerator();
                            while (itemP.MoveNext())
                            {
-                              jStr_AssetTaskDetails += String.Format("({0}/{1}) ", itemP.Key, itemP.Value);
+                              jStr_ActionTaskDetails += String.Format("({0}/{1}) ", itemP.Key, itemP.Value);
                            }
-                           jStr_AssetTaskDetails += System.Environment.NewLine;
+                           jStr_ActionTaskDetails += System.Environment.NewLine;
                         }
-                        logger.Debug(jStr_AssetTaskDetails);
+                        logger.Debug(jStr_ActionTaskDetails);
 
                      }
                      catch (Exception E)
@@ -1642,9 +1642,9 @@ namespace dradaria.agent.controller
                   if (fileVersion == null) fileVersion = "0.0.0.0";
                   if (module.Version != null)
                   {
-                     Version localVersion = new Version(module.Version);
+                     Version moduleVersion = new Version(module.Version);
                      Version currentVersion = new Version(fileVersion);
-                     if (localVersion > currentVersion)
+                     if (moduleVersion > currentVersion)
                      {
                         if (logger.IsInfoEnabled) logger.InfoFormat("The module dll {0} is out of date, downloading the dll file ...", module.Filename);
                         FileDownloader.DownloadFromServer(ServiceToDllMap.Instance.getDownloadPath((Int32)module.ServiceID), applicationFile);
@@ -1831,33 +1831,33 @@ namespace dradaria.agent.controller
                   {
                      try
                      {
-                        String AssetTaskDetails = "Retrieved veritas disco tasks from central server:" + System.Environment.NewLine;
+                        String VeritasTaskDetails = "Retrieved veritas disco tasks from central server:" + System.Environment.NewLine;
 
-                        foreach (T_DiscoveryJobConfig assetTask in tasks)
+                        foreach (T_DiscoveryJobConfig veritasTask in tasks)
                         {
-                           AssetTaskDetails += String.Format("Job ID: {0}, DiscoveryID: {1}, Parameters: ",
-                           assetTask.DiscoveryJobID, assetTask.DiscoveryID);
-                           foreach (T_ConfigValue itemP in assetTask.Configs)
+                           VeritasTaskDetails += String.Format("Job ID: {0}, DiscoveryID: {1}, Parameters: ",
+                           veritasTask.DiscoveryJobID, veritasTask.DiscoveryID);
+                           foreach (T_ConfigValue itemP in veritasTask.Configs)
                            {
-                              AssetTaskDetails += String.Format("({0}/{1}) ", itemP.pKey, itemP.pValue);
+                              VeritasTaskDetails += String.Format("({0}/{1}) ", itemP.pKey, itemP.pValue);
                            }
-                           AssetTaskDetails += System.Environment.NewLine;
+                           VeritasTaskDetails += System.Environment.NewLine;
                         }
-                        logger.Debug(AssetTaskDetails);
+                        logger.Debug(VeritasTaskDetails);
 
-                        AssetTaskDetails = "All DTORequest objects in VeritasDiscoTaskTable:" + System.Environment.NewLine;
+                        VeritasTaskDetails = "All DTORequest objects in VeritasDiscoTaskTable:" + System.Environment.NewLine;
                         foreach (DTORequest item in mVeritasDiscoTaskTable.Values)
                         {
-                           AssetTaskDetails += String.Format("Task ID: {0}, ServiceID: {1}, Type: {2}, DllName: {3}, ClassName: {4}, Parameters: ",
+                           VeritasTaskDetails += String.Format("Task ID: {0}, ServiceID: {1}, Type: {2}, DllName: {3}, ClassName: {4}, Parameters: ",
                               item.TaskID, item.ServiceID, item.GetType(), item.DLLName, item.ImplementationClassName);
                            IDictionaryEnumerator itemP = item.getTaskParameter().GetEnumerator();
                            while (itemP.MoveNext())
                            {
-                              AssetTaskDetails += String.Format("({0}/{1}) ", itemP.Key, itemP.Value);
+                              VeritasTaskDetails += String.Format("({0}/{1}) ", itemP.Key, itemP.Value);
                            }
-                           AssetTaskDetails += System.Environment.NewLine;
+                           VeritasTaskDetails += System.Environment.NewLine;
                         }
-                        logger.Debug(AssetTaskDetails);
+                        logger.Debug(VeritasTaskDetails);
 
                      }
                      catch (Exception E)
