@@ -250,7 +250,7 @@ namespace dradaria.agent.controller
             if (activityResultList.Count != 0)
             {
                 activityResultList.ToArray(typeof(T_ActivityResult2));
-                taskResult.DeviceResults = (T_ActivityResult[])(T_ActivityResult2[])activityResultList.ToArray(typeof(T_ActivityResult2));
+                taskResult.DeviceResults = (T_ActivityResult2[])activityResultList.ToArray(typeof(T_ActivityResult2));
             }
             return taskResult;
         }

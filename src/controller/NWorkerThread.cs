@@ -361,14 +361,14 @@ namespace dradaria.agent.controller
         {
             switch (iState)
             {
-                case (int) Constant.eCategoryState.MisConfigured /*6*/:
-                case (int)Constant.eCategoryState.UnableToConnect /*8*/:
-                case (int)Constant.eCategoryState.Unknown /*9*/:
+                case (int)Constant.eCategoryState.MisConfigured:
+                case (int)Constant.eCategoryState.UnableToConnect:
+                case (int)Constant.eCategoryState.Unknown:
                     switch (_CurrentState)
                     {
-                        case (int)Constant.eCategoryState.MisConfigured/*6*/:
-                        case (int)Constant.eCategoryState.UnableToConnect/*8*/:
-                        case (int)Constant.eCategoryState.Unknown/*9*/:
+                        case (int)Constant.eCategoryState.MisConfigured:
+                        case (int)Constant.eCategoryState.UnableToConnect:
+                        case (int)Constant.eCategoryState.Unknown:
                             if (Logger.IsDebugEnabled) Logger.DebugFormat("TaskID: {0}, IsSHEnabledForMisconfigState(): True", mRequest.TaskID.ToString());
                             return true;
                         default:

@@ -70,7 +70,7 @@ namespace dradaria.agent.factory
                 logger.DebugFormat("Task Parameters for Task ID {0} / Service ID {1}", taskId, serviceId);
                 foreach (DictionaryEntry de in parameters)
                 {
-                    logger.DebugFormat("  {0}: {1}", de.Key, Keys.INTERAMT_PASSWORD.Equals(de.Key) ? (object)"******" : de.Value);
+                    logger.DebugFormat("  {0}: {1}", de.Key, Keys.INTERAMT_PASSWORD.Equals(de.Key) ? "******" : de.Value);
                 }
                 logger.Debug("");
             }
@@ -86,7 +86,7 @@ namespace dradaria.agent.factory
                 className = ServiceToDllMap.Instance.getClassName(serviceId);
                 scType = ServiceToDllMap.Instance.getSchedulerType(serviceId);
             }
-            String interval = (String)parameters[Keys.SCAN_INTERVAL].ToString();
+            String interval = parameters[Keys.SCAN_INTERVAL].ToString();
 
             UpdateScheduling(DTORequest, scType, interval, true);
 
