@@ -29,8 +29,8 @@ namespace dradaria.agent.test
 
             DTORequest request = new DTORequest(moduleProperty);
 
-            NBaseModule genericTcp = InstanceFactory.GetInstanceOfClass("TCPModule.dll", "dradaria.agent.module.tcp.Dns");
-            DTOResponse response = genericTcp.Execute(request);
+            NBaseModule dns = InstanceFactory.GetInstanceOfClass("TCPModule.dll", "dradaria.agent.module.tcp.Dns");
+            DTOResponse response = dns.Execute(request);
 
             if (Logger.IsInfoEnabled) { Logger.Info(response.dumpToString()); }
         }

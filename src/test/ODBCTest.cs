@@ -16,10 +16,10 @@ namespace dradaria.agent.test
 
         public void start()
         {
-            simulateModuleUpgrade();
+            simulate();
         }
 
-        public void simulateModuleUpgrade()
+        public void simulate()
         {
             Hashtable para = new Hashtable();
             

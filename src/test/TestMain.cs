@@ -48,7 +48,7 @@ namespace dradaria.agent.test
 
 						if (td != null)
 						{
-							T_Data t = (T_Data)td[0];
+							T_Data t = td[0];
 							if (t != null)
 							{
 									if (Logger.IsErrorEnabled) Logger.Error("ERROR STRING IS: " + t.ErrorMessage);
@@ -211,17 +211,17 @@ namespace dradaria.agent.test
 				}
 
 				//Create temp directory that is no longer created in install
-				 string rejectedDir = AppDomain.CurrentDomain.BaseDirectory.ToString()[0] + @":\Temp";
-				if (!System.IO.Directory.Exists(rejectedDir))
+				 string tempLocation = AppDomain.CurrentDomain.BaseDirectory.ToString()[0] + @":\Temp";
+				if (!System.IO.Directory.Exists(tempLocation))
 				{
 					try
 					{
-						System.IO.Directory.CreateDirectory(rejectedDir);
-						ApplianceConfig.Instance.TempLocation = rejectedDir;
+						System.IO.Directory.CreateDirectory(tempLocation);
+						ApplianceConfig.Instance.TempLocation = tempLocation;
 					}
 					catch (Exception ex)
 					{
-						if (Logger.IsErrorEnabled) Logger.ErrorFormat("OnStart: Failed to create the temp directory: {0}. Error = {1}.", rejectedDir, ex.Message);
+						if (Logger.IsErrorEnabled) Logger.ErrorFormat("OnStart: Failed to create the temp directory: {0}. Error = {1}.", tempLocation, ex.Message);
 					}
 
 				}
@@ -278,8 +278,7 @@ namespace dradaria.agent.test
 			string timestamp = "2007-04-09 11:42:18";
 			DateTime results = DateTime.Parse(timestamp);
 			TimeSpan ts = new TimeSpan(DateTime.Now.Ticks-results.Ticks);
-			int totalMilliseconds = (int) ts.TotalSeconds;
-			return totalMilliseconds;
+			return (int) ts.TotalSeconds;
 		} 
 
 	}

@@ -27,10 +27,10 @@ namespace dradaria.agent.test
             DTORequest dtoRequest = new DTORequest(taskParams);
             dtoRequest.setScheduler("OnceNow");
            
-            NBaseModule tcpM3 = InstanceFactory.GetInstanceOfClass("UpgradeModule.dll", "dradaria.agent.module.upgrade.Upgrade");
+            NBaseModule upgradeModule = InstanceFactory.GetInstanceOfClass("UpgradeModule.dll", "dradaria.agent.module.upgrade.Upgrade");
 
             // d. Call "Execute(dtoRequest)".
-            tcpM3.Execute(dtoRequest);
+            upgradeModule.Execute(dtoRequest);
         }
 
         public void simulateAgentUpgrade()
