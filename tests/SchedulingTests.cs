@@ -53,8 +53,8 @@ namespace dradaria.agent.tests
             DTORequest task = ScanTask("RetryMonitoringCountAfterSelfHeal", "2");
 
             T_DataWithState data = Scan(task, "95.5").GetDataWithState()[0];
-            Assert.Equal(3, task.CurrentState);
-            Assert.Equal(3, data.ScanDetails[0].State);
+            Assert.Equal((int)Constant.eCategoryState.Failed, task.CurrentState);
+            Assert.Equal((int)Constant.eCategoryState.Failed, data.ScanDetails[0].State);
             Assert.Equal(1, Heals());
             Assert.Equal(RemediationKeys.SH_SUCCESS, data.SelfHealing.SelfHealStatus);
             Assert.Equal("heal.sh", data.SelfHealing.SelfHealTypeDetail);
@@ -67,11 +67,11 @@ namespace dradaria.agent.tests
             Assert.False(task.Submit);
 
             data = Scan(task, "20").GetDataWithState()[0];
-            Assert.Equal(1, task.CurrentState);
+            Assert.Equal((int)Constant.eCategoryState.Normal, task.CurrentState);
             Assert.Equal(RemediationKeys.SH_SUCCESS, data.SelfHealing.SelfHealStatus);
             Assert.True(task.Submit);
             Assert.False(task.RemediationInProgress);
-            Assert.Equal(1, task.LastState);
+            Assert.Equal((int)Constant.eCategoryState.Normal, task.LastState);
         }
 
         [Fact]
@@ -299,11 +299,11 @@ namespace dradaria.agent.tests
             for (int i = 0; i < selfHealing.Length; i += 2) settings[selfHealing[i]] = selfHealing[i + 1];
             return DTORequestBuilder.BuildRequest(new T_TaskConfig2
             {
-                TaskID = 4700, ServiceID = 1, TargetURI = "127.0.0.1", LastState = 1,
+                TaskID = 4700, ServiceID = 1, TargetURI = "127.0.0.1", LastState = (int)Constant.eCategoryState.Normal,
                 Parameter = new[] { Value(Keys.CLASS_NAME, typeof(SchedulingModule).FullName), Value(Keys.DLL_NAME, ModuleDll),
                     Value(Keys.SCHEDULER_TYPE, Keys.SCHEDULER_INTERVAL_BASED), Value(Keys.SCAN_INTERVAL, "5") },
                 Threshold = new[] { new T_ThresholdConfiguration { MonitoringTypeOn = 1, ProcessForState = 1, ScanDetailName = "cpu",
-                    Thresholds = new[] { Band("0", "80", 1), Band("80", "100", 3) } } },
+                    Thresholds = new[] { Band("0", "80", (int)Constant.eCategoryState.Normal), Band("80", "100", (int)Constant.eCategoryState.Failed) } } },
                 SelfHealing = settings.Select(s => new T_KeyValuePair { Key = s.Key, Value = s.Value }).ToArray()
             });
         }
