@@ -373,7 +373,7 @@ namespace dradaria.agent
             {
                 if (Logger.IsErrorEnabled)
                 {
-                    Logger.ErrorFormat("OnStart: caught error: " + ex.Message, new object[0]);
+                    Logger.ErrorFormat("OnStart: caught error: " + ex.Message);
                 }
             }
 
@@ -393,7 +393,7 @@ namespace dradaria.agent
                 {
                     if (Logger.IsErrorEnabled)
                     {
-                        Logger.ErrorFormat("OnStart: caught error: " + ex.Message, new object[0]);
+                        Logger.ErrorFormat("OnStart: caught error: " + ex.Message);
                     }
                 }
             }
@@ -922,7 +922,7 @@ namespace dradaria.agent
 
                 // retry after 
                 if (selfRegTimer != null)
-                    selfRegTimer.Change((int)(retryMinutes * 60000), Timeout.Infinite);
+                    selfRegTimer.Change(retryMinutes * 60000, Timeout.Infinite);
             }
             else
             {

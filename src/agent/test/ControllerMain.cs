@@ -453,8 +453,8 @@ namespace agent.test
 				ApplianceConfig.Instance.Save();
 				CredentialsConfig.Instance.Save();
 
-				WMIHelper.OSArchitecture str = WMIHelper.GetOSArchitecture();
-				if (str == WMIHelper.OSArchitecture.SixtyFourBit)
+				WMIHelper.OSArchitecture osArch = WMIHelper.GetOSArchitecture();
+				if (osArch == WMIHelper.OSArchitecture.SixtyFourBit)
 				{
 					// Add condition for logging 
 					if (Logger.IsDebugEnabled)
@@ -465,7 +465,7 @@ namespace agent.test
 					ApplianceConfig.Instance.Is64Bit = true;
 					ApplianceConfig.Instance.Save();
 				}
-				else if (str == WMIHelper.OSArchitecture.ThirtyTwoBit)
+				else if (osArch == WMIHelper.OSArchitecture.ThirtyTwoBit)
 				{
                     // Add condition for logging 
                     if ( Logger.IsDebugEnabled )
