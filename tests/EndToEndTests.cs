@@ -248,6 +248,9 @@ namespace dradaria.agent.tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             StringBuilder output = new StringBuilder();
             Func<string> printed = () => { lock (output) return output.ToString(); };
+            // the launcher saves its configuration in the install tree's out/config: it runs on a fresh one, and what was there is put back
+            string config = Path.Combine(TestSupport.RepoRoot, "out", "config"), kept = config + ".kept";
+            if (Directory.Exists(config)) Directory.Move(config, kept);
             using (Process launcher = Process.Start(start))
             {
                 try
@@ -266,6 +269,8 @@ namespace dradaria.agent.tests
                 finally
                 {
                     if (!launcher.HasExited) launcher.Kill();
+                    if (Directory.Exists(config)) Directory.Delete(config, true);
+                    if (Directory.Exists(kept)) Directory.Move(kept, config);
                 }
             }
         }
